@@ -1,0 +1,13 @@
+namespace Plumber.Application.Sync;
+
+/// <summary>Venda recebida do PDV Mobile.</summary>
+public sealed record MobileSaleRecord(
+    Guid SaleId,
+    Guid StoreId,
+    Guid CashierUserId,
+    IReadOnlyList<MobileSaleLineDto> Lines,
+    decimal Total,
+    decimal Paid,
+    string Currency,
+    DateTimeOffset CompletedAtUtc,
+    DateTimeOffset ReceivedAtUtc);
