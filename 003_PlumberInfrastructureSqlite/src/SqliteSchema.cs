@@ -3,6 +3,9 @@ using Microsoft.Data.Sqlite;
 namespace Plumber.Infrastructure.Sqlite;
 
 /// <summary>Создаёт локальную схему SQLite при первом запуске.</summary>
+/// <remarks>
+/// Создание таблиц SQLite (упрощённо; для продакшена — EF Core Migrations).
+/// </remarks>
 internal static class SqliteSchema
 {
     /// <summary>
@@ -10,6 +13,7 @@ internal static class SqliteSchema
     /// database keeps its tables and rows. Existing tables are never altered, so a column added to
     /// a definition here does not reach a database created earlier. The connection must already be
     /// open.
+    /// Creates the tables and indexes if they are missing; the connection must already be open.
     /// </summary>
     public static void Ensure(SqliteConnection connection)
     {
@@ -19,6 +23,9 @@ internal static class SqliteSchema
         // tables. Amounts, quantities and prices are TEXT, so ORDER BY on them sorts as strings.
         // The UNIQUE idempotency_key makes a second outbox row with the same key fail instead of
         // queuing a duplicate. user_name is unique across all stores, not per store.
+        // All statements run as one batch; every CREATE uses IF NOT EXISTS, so calling this on an
+        // existing database leaves tables, rows and indexes as they are, and any column added
+        // later is never applied to an older file.
         command.CommandText = """
 PRAGMA journal_mode = WAL;
 

@@ -1,6 +1,3 @@
-using Plumber.Domain.Auditing;
-using Plumber.Domain.Common;
-using Plumber.Domain.Identity;
 using Plumber.Domain.Sales;
 using System.Linq;
 

@@ -56,19 +56,19 @@ public static class ReorderEngine
             // Сроки годности — только по партиям на остатке; лид-тайм — из политики.
             var input = new ReorderInput(
                 ProductId: product.Id,
-                Name: product.NameRu,
+                ProductName: product.NameRu,
                 SupplierId: offer?.SupplierId,
                 SupplierName: offer is null ? null : supplierNames.TryGetValue(offer.SupplierId, out var sn) ? sn : null,
                 Forecast: forecast,
-                OnHandBaseQty: onHand,
-                OnHandLots: productLots
+                CurrentStockBase: onHand,
+                Lots: productLots
                     .Select(l => new ReorderLotView(l.ExpirationDate ?? DateOnly.MaxValue, (double)l.QuantityBase))
                     .ToList(),
-                PackQty: 0,
+                PackSizeBase: 0,
                 LeadTimeDays: policy.DefaultLeadTimeDays,
                 BaseUomId: 1,
-                UnitCost: offer is not null ? (double)offer.PurchasePrice.Amount : WeightedAverageCost(productLots),
-                MinOrderPacks: 1);
+                UnitPrice: offer is not null ? (double)offer.PurchasePrice.Amount : WeightedAverageCost(productLots),
+                MinOrderQty: 1);
 
             result.Add(ReorderPlanner.Plan(input, policy, asOf));
         }
