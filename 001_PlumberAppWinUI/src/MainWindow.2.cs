@@ -4,7 +4,6 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
-using Plumber.Application.Contracts;
 using Plumber.Application.Security;
 using Plumber.Domain;
 using Plumber.Domain.Inventory;
@@ -41,7 +40,7 @@ public sealed partial class MainWindow : Window
         store.Initialize();
         SeedFirstRunAdmin();
         Root.Background = Ui.Brush(Ui.PageBg);
-        ShowLogin();
+        BuildAuthHost();
 
         TryStartUiTour();
     }
@@ -60,7 +59,7 @@ public sealed partial class MainWindow : Window
             settings.StoreId,
             "admin",
             "Администратор",
-            UserRole.Admin,
+            UserRole.Administrator,
             true,
             PasswordHasher.Hash("admin123")));
     }
@@ -103,11 +102,11 @@ public sealed partial class MainWindow : Window
         {
             // The login is trimmed but the password is used exactly as typed. A missing user and a
             // wrong password show the same message.
-            if (store.FindUserByLogin(userBox.Text.Trim()) is { } user && PasswordHasher.Verify(passBox.Password, user.PasswordHash))
+            if (store.GetUserByUserName(userBox.Text.Trim()) is { } user && PasswordHasher.Verify(passBox.Password, user.PasswordHash))
             {
                 currentUser = user;
                 // A session is saved only after the password hash verifies.
-                store.SaveSession(new UserSession(user.Id, DateTimeOffset.UtcNow));
+                store.SaveSession(session = new CashierSession(Guid.NewGuid(), settings.StoreId, user.Id, DateTimeOffset.UtcNow, null, Money.Somoni(0)));
                 BuildShell();
                 return;
             }
@@ -128,13 +127,13 @@ public sealed partial class MainWindow : Window
             OpenPaneLength = 220,
             Background = Ui.Brush(Ui.PageBg),
         };
-        // Each page is added only if the role holds its permission. Stock shares ManageProducts
+        // Each page is added only if the role holds its permission. Stock shares ManageInventory
         // with products, and settings requires ManageUsers.
-        AddItem("pos", "Касса", "\uE7BF", Permission.RegisterSales);
-        AddItem("products", "Товары", "\uE8F1", Permission.ManageProducts);
-        AddItem("stock", "Склад", "\uE7B8", Permission.ManageProducts);
+        AddItem("pos", "Касса", "\uE7BF", Permission.RunPos);
+        AddItem("products", "Товары", "\uE8F1", Permission.ManageInventory);
+        AddItem("stock", "Склад", "\uE7B8", Permission.ManageInventory);
         AddItem("sales", "Продажи", "\uE9D9", Permission.ViewReports);
-        AddItem("recommendations", "Рекомендации", "\uE945", Permission.ViewRecommendations);
+        AddItem("recommendations", "Рекомендации", "\uE945", Permission.ViewAnalytics);
         AddItem("settings", "Настройки", "\uE713", Permission.ManageUsers);
         // The updates page uses the same ManageUsers check as settings, but its item is built here
         // instead of through AddItem.
@@ -225,11 +224,11 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private static string RoleName(UserRole? role) => role switch
     {
-        UserRole.Admin => "Администратор",
+        UserRole.Administrator => "Администратор",
         UserRole.Owner => "Владелец",
         UserRole.Cashier => "Кассир",
         UserRole.Manager => "Менеджер",
-        UserRole.WarehouseClerk => "Склад",
+        UserRole.Warehouse => "Склад",
         _ => string.Empty,
     };
 

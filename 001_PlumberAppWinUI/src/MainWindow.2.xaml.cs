@@ -77,7 +77,7 @@ public sealed partial class MainWindow : Window
 
         // Debts customers owe the store. They sit outside the revenue card above on
         // purpose: this view is about money the till actually took today.
-        var debts = store.ListCustomerDebts(includePaid: true);
+        var debts = store.ListCustomerDebts(openOnly: false);
         // The whole debt section, heading included, is omitted when there are no debts.
         if (debts.Count > 0)
         {
@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
                 row.Children.Add(remaining);
 
                 var debtCopy = debt;
-                var settle = Ui.SecondaryButton("Погасить", async (_, _) => await ReceiveDebtPaymentAsync(debtCopy));
+                var settle = Ui.SecondaryButton("Погасить", async (_, _) => await Prompt_SettleDebtAsync(debtCopy));
                 Grid.SetColumn(settle, 2);
                 row.Children.Add(settle);
 
@@ -202,7 +202,7 @@ public sealed partial class MainWindow : Window
             settings.StoreId,
             currentUser.Id,
             DateTimeOffset.UtcNow,
-            ClosedAtUtc: null,
+            LogoutAtUtc: null,
             OpeningCash: Money.Somoni(500));
         store.SaveSession(session);
         BuildShell();
@@ -240,11 +240,11 @@ public sealed partial class MainWindow : Window
         // Only the sealant has an expiry date, 14 months from now.
         var catalog = new[]
         {
-            ("PPR-20", "Труба PPR 20мм", "4600000000017", UnitKind.Meter, 15m, "Valtec", "20mm", Material.Ppr, "PN20", "Трубы", 240m, (DateOnly?)null),
-            ("PPR-32", "Труба PPR 32мм", "4600000000024", UnitKind.Meter, 28m, "Valtec", "32mm", Material.Ppr, "PN20", "Трубы", 120m, null),
+            ("PPR-20", "Труба PPR 20мм", "4600000000017", UnitKind.Metre, 15m, "Valtec", "20mm", Material.Ppr, "PN20", "Трубы", 240m, (DateOnly?)null),
+            ("PPR-32", "Труба PPR 32мм", "4600000000024", UnitKind.Metre, 28m, "Valtec", "32mm", Material.Ppr, "PN20", "Трубы", 120m, null),
             ("KR-12", "Кран шаровой 1/2\"", "4600000000031", UnitKind.Piece, 65m, "Itap", "1/2\"", Material.Brass, "PN25", "Краны", 48m, null),
             ("UG-20", "Уголок 20мм 90°", "4600000000048", UnitKind.Piece, 6m, "Valtec", "20mm", Material.Ppr, null, "Фитинги", 350m, null),
-            ("GERM-S", "Герметик силиконовый", "4600000000055", UnitKind.Piece, 28m, "Момент", "280мл", Material.Silicone, null, "Химия", 24m,
+            ("GERM-S", "Герметик силиконовый", "4600000000055", UnitKind.Piece, 28m, "Момент", "280мл", Material.Other, null, "Химия", 24m,
                 DateOnly.FromDateTime(nowUtc.AddMonths(14).UtcDateTime)),
             ("SMES-K", "Смеситель кухонный", "4600000000062", UnitKind.Piece, 320m, "Grohe", "1/2\"", Material.Brass, null, "Смесители", 7m, null),
         };
@@ -261,9 +261,9 @@ public sealed partial class MainWindow : Window
                     productId,
                     kind,
                     UnitName(kind),
-                    quantityInBaseUnit: 1m,
-                    isBase: true,
-                    salePrice: Money.Somoni(sale))
+                    FactorToBase: 1m,
+                    IsSellable: true,
+                    Price: Money.Somoni(sale))
             ];
             var p = new Product(productId, settings.StoreId, sku, name, bc, kind, Money.Somoni(sale), brand, options, material, units)
             {
@@ -291,7 +291,7 @@ public sealed partial class MainWindow : Window
                 productId,
                 lot.Id,
                 stock,
-                InventoryMovementReason.Receiving,
+                InventoryMovementReason.Purchase,
                 null,
                 null,
                 nowUtc.AddDays(-12),
@@ -310,7 +310,7 @@ public sealed partial class MainWindow : Window
         {
             // Throws if the SKU is not in the catalog above.
             var p = products.First(x => x.Sku == sku);
-            var line = sales.CreateLine(p, p.BaseUnit, qty, SaleLineKind.InventoryProduct);
+            var line = sales.CreateLine(p, p.BaseUnit, qty, SaleLineKind.Sale);
             // Paid in full, exactly the line total, with no discount.
             var tx = sales.Checkout(
                 settings.StoreId,
@@ -318,14 +318,13 @@ public sealed partial class MainWindow : Window
                 demoSession.Id,
                 [line],
                 discount: null,
-                createdAtUtc: at,
-                paidAmount: Money.Somoni(line.LineTotal.Amount),
-                isImportedOffline: false);
+                paid: Money.Somoni(line.LineTotal.Amount),
+                nowUtc: at);
             var lots = store.ListLots(p.Id);
             // Stock covers every demo sale: PPR-20 gives up 176 m over the 35 days plus 6 m today,
             // 182 of its 240 m; KR-12 17 plus 2 of 48; GERM-S 5 of 24; UG-20 20 of 350.
             var movements = inventory.DeductFifo(
-                p, lots, p.BaseUnit, qty, InventoryMovementReason.Sold, tx.Id, admin.Id, at, true);
+                p, lots, p.BaseUnit, qty, InventoryMovementReason.Sale, tx.Id, admin.Id, at, true);
             // Each audit event chains to the hash read just before it, so demo sales must be
             // recorded one at a time and in this order.
             var audit = AuditEvent.Create(
@@ -335,7 +334,7 @@ public sealed partial class MainWindow : Window
                 store.GetLastAuditHash());
             // The key is built from the sale id, so it is unique per sale.
             var outbox = new SyncOutboxEvent(
-                Guid.NewGuid(), settings.StoreId, demoSession.Id, SyncEventType.Sale,
+                Guid.NewGuid(), settings.StoreId, demoSession.Id, SyncEventType.SaleCompleted,
                 "Sale", tx.Id, "{\"demo\":true}", $"demo-{tx.Id}",
                 SyncEventStatus.Pending, at, null, null);
             store.RecordSale(tx, movements, audit, [outbox]);

@@ -23,7 +23,8 @@ public sealed partial class MainWindow : Window
             debt.Id,
             Money.Somoni(Math.Min((decimal)amount.Value, debt.RemainingAmount.Amount)),
             DateTimeOffset.UtcNow,
-            currentUser?.Id));
+            currentUser?.Id,
+            null));
         ShowInfo("Оплата принята.", false);
         Navigate("sales");
     }
@@ -86,7 +87,7 @@ public sealed partial class MainWindow : Window
             BatchNumber = string.IsNullOrWhiteSpace(batchBox.Text) ? null : batchBox.Text.Trim(),
             ExpirationDate = expiryDate.Date is { } expiryAt ? DateOnly.FromDateTime(expiryAt.Date) : null
         };
-        // The receipt movement carries the lot's full quantity under the Received reason and is
+        // The receipt movement carries the lot's full quantity under the Purchase reason and is
         // passed to AddLot together with the lot.
         var movement = new InventoryMovement(
             Guid.NewGuid(),
@@ -94,7 +95,7 @@ public sealed partial class MainWindow : Window
             product.Id,
             lot.Id,
             lot.QuantityBase,
-            InventoryMovementReason.Received,
+            InventoryMovementReason.Purchase,
             null,
             currentUser?.Id,
             now,
@@ -184,14 +185,13 @@ public sealed partial class MainWindow : Window
                 phone = selectedCustomer.Phone ?? "";
             }
 
-            return SalePaymentPlan.Debt(
+            return new SalePaymentPlan(
                 Money.Somoni(paidAmount),
+                null,
+                Money.Somoni(totalDue - paidAmount),
                 name,
-                string.IsNullOrWhiteSpace(phone) ? null : phone) with
-            {
-                CustomerId = selectedCustomer?.Id,
-                CustomerName = selectedCustomer?.Name
-            };
+                string.IsNullOrWhiteSpace(phone) ? null : phone,
+                selectedCustomer?.Id);
         }
 
         void UpdatePaymentFields()

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Plumber.Application.Sync;
 using Plumber.Domain;
 using Plumber.Domain.Inventory;
-using Plumber.Domain.Procurement;
 using Plumber.Domain.Sales;
 using Plumber.Domain.Security;
 using Plumber.Domain.Sync;
@@ -39,7 +38,7 @@ public sealed partial class MainWindow : Window
         {
             var p = products.FirstOrDefault(x => x.Sku == sku);
             if (p != null)
-                cart.Add(sales.CreateLine(p, p.BaseUnit, qty, SaleLineKind.Stock));
+                cart.Add(sales.CreateLine(p, p.BaseUnit, qty, SaleLineKind.Sale));
         }
     }
 
@@ -146,7 +145,7 @@ public sealed partial class MainWindow : Window
         }
         if (apiToken is null)
         {
-            ShowInfo("Нет соединения с сервером — данные будут отправлены позже.", error: true);
+            ShowInfo("Нет соединения с сервером — данные будут отправлены позже.", isError: true);
             return;
         }
 
@@ -155,7 +154,7 @@ public sealed partial class MainWindow : Window
         var response = await api.PushSyncAsync(apiToken, request);
         if (response is null)
         {
-            ShowInfo("Сервер недоступен. Данные сохранены локально и будут отправлены позже.", error: true);
+            ShowInfo("Сервер недоступен. Данные сохранены локально и будут отправлены позже.", isError: true);
             return;
         }
 
@@ -183,7 +182,7 @@ public sealed partial class MainWindow : Window
         ShowInfo(response.Rejected == 0
             ? $"Синхронизация завершена: отправлено {doneIds.Count}{pulledNote}{catalogNote}."
             : $"Отправлено {doneIds.Count}, отклонено {response.Rejected} — см. журнал.",
-            error: response.Rejected > 0);
+            isError: response.Rejected > 0);
     }
 
     private async Task<bool> PushCatalogSnapshotAsync()
@@ -244,11 +243,11 @@ public sealed partial class MainWindow : Window
             // stock is deducted for it.
             var unit = product?.BaseUnit ?? UnitKind.Piece;
             saleLines.Add(new SaleLine(Guid.NewGuid(), ln.ProductId, ln.NameRu, unit, ln.Quantity, ln.Quantity,
-                new Money(ln.UnitPrice, mobileSale.Currency), SaleLineKind.Stock));
+                new Money(ln.UnitPrice, mobileSale.Currency), SaleLineKind.Sale));
 
             if (!deduct || product is null) continue;
             var d = inventory.DeductFifo(product, lots, unit, ln.Quantity, InventoryMovementReason.Sale,
-                mobileSale.SaleId, mobileSale.CashierUserId, mobileSale.CompletedAtUtc, allowNegativeStock: false);
+                mobileSale.SaleId, mobileSale.CashierUserId, mobileSale.CompletedAtUtc, blockExpiredLots: false);
             // Replaces deducted lots in the working list, so later lines for the same product
             // deduct from the reduced quantities rather than the originals.
             lots = lots.Where(l => d.UpdatedLots.All(u => u.Id != l.Id)).Concat(d.UpdatedLots).ToList();
@@ -261,7 +260,7 @@ public sealed partial class MainWindow : Window
         // The caller checks that a session exists, so the session must not be null here.
         var tx = new SaleTransaction(mobileSale.SaleId, settings.StoreId, mobileSale.CashierUserId, session!.Id, mobileSale.CompletedAtUtc,
             saleLines, null, new Money(mobileSale.Paid, mobileSale.Currency));
-        var audit = AuditEvent.Create(settings.StoreId, mobileSale.CashierUserId, session.Id, AuditAction.Sale, "MobileSale",
+        var audit = AuditEvent.Create(settings.StoreId, mobileSale.CashierUserId, session.Id, AuditAction.SaleCompleted, "MobileSale",
             mobileSale.SaleId, mobileSale.CompletedAtUtc, new { source = "mobile", deduct }, store.GetLastAuditHash());
         store.RecordSale(tx,
             new InventoryDeduction(updatedLots, movements),
@@ -279,9 +278,9 @@ public sealed partial class MainWindow : Window
         var title = Ui.H1("Склад");
         Grid.SetColumn(title, 0);
         header.Children.Add(title);
-        if (currentUser is not null && RolePolicy.Can(currentUser.Role, Permission.ReceiveGoods))
+        if (currentUser is not null && RolePolicy.Can(currentUser.Role, Permission.ManageInventory))
         {
-            var receiveButton = Ui.PrimaryButton("Приход товара", async (_, _) => await ReceiveGoodsAsync());
+            var receiveButton = Ui.PrimaryButton("Приход товара", async (_, _) => await Prompt_IssueLotAsync());
             Grid.SetColumn(receiveButton, 1);
             header.Children.Add(receiveButton);
         }
@@ -336,39 +335,6 @@ public sealed partial class MainWindow : Window
 
             stockListPanel.Children.Add(Ui.Card(row, padding: 14));
         }
-    }
-
-    private async Task ReceiveGoodsAsync()
-    {
-        if (currentUser is null || session is null) return;
-        var product = await PickProductAsync("Приход — выберите товар");
-        if (product is null) return;
-        var unitMap = new Dictionary<string, UnitKind>();
-        // Keys are display names, so units with the same name collapse into one entry and the last
-        // one wins.
-        foreach (var kind in CatalogUnits(product)) unitMap[UnitName(kind)] = kind;
-        var choice = await PromptCustomAsync($"Сколько и в каких единицах принято «{product.NameRu}»?", "Поступление",
-            ("quantity", "Количество", "5"), ("unit", "Единица", unitMap.Keys.First(), unitMap.Keys.ToArray()));
-        if (choice is null) return;
-
-        decimal qty;
-        try { qty = DecimalParser.RequiredPositive(choice["quantity"], "Количество"); }
-        catch (ArgumentException ex) { ShowError(ex.Message); return; }
-        // An unknown unit name cancels silently without an error message.
-        if (!unitMap.TryGetValue(choice["unit"], out var unit)) return;
-
-        var amount = store.IssueCashier(session.Id, currentUser.Id, DateTimeOffset.UtcNow);
-        var access = SessionGuard.Resolve(currentUser, amount);
-        // The session must pass SessionGuard before stock is received. The given reason is shown,
-        // or a default message when none is given.
-        if (!access.CanStart) { ShowError(access.Reason ?? "Нет доступа."); return; }
-
-        var receipt = Procurement.ReceiveStock(store, inventory, settings.StoreId, currentUser, session,
-            product, unit, qty, cost: null, supplier: null, barcode: null, expiry: null);
-        if (!receipt.Ok) { ShowError(receipt.Error!); return; }
-        // Refreshes the list so the received quantity shows up right away.
-        RefreshStockList();
-        ShowInfo($"Принято: «{product.NameRu}», {UnitName(unit)} ×{qty:0.##}.");
     }
 
     // ---- Self-update ----------------------------------------------------

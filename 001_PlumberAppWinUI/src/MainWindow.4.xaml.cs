@@ -15,7 +15,7 @@ public sealed partial class MainWindow : Window
 {
     void BuildAuthHost()
     {
-        var host = new Grid { Background = Ui.Brush(Ui.Bg) };
+        var host = new Grid { Background = Ui.Brush(Ui.PageBg) };
         var panel = new StackPanel
             {
                 MaxWidth = 400,
@@ -31,20 +31,25 @@ public sealed partial class MainWindow : Window
             Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform,
             HorizontalAlignment = HorizontalAlignment.Center,
         });
-        panel.Children.Add(Ui.Text("Добро пожаловать", 30, Ui.Ink, FontWeights.SemiBold, hAlign: HorizontalAlignment.Center));
-        panel.Children.Add(Ui.Text("Войдите, чтобы продолжить работу", 12.5, Ui.InkMuted, hAlign: HorizontalAlignment.Center));
+        var welcome = Ui.H1("Добро пожаловать");
+        welcome.HorizontalAlignment = HorizontalAlignment.Center;
+        panel.Children.Add(welcome);
+        var hint = Ui.Muted("Войдите, чтобы продолжить работу", 12.5);
+        hint.HorizontalAlignment = HorizontalAlignment.Center;
+        panel.Children.Add(hint);
 
-        var card = Ui.Card(16);
+        var form = new StackPanel { Spacing = 16 };
+        var card = Ui.Card(form, 16);
         card.Width = 360;
         card.HorizontalAlignment = HorizontalAlignment.Stretch;
-        var form = new StackPanel { Spacing = 16 };
-        var userBox = Ui.TextInput("Логин");
+        var userBox = new TextBox { PlaceholderText = "Логин" };
         userBox.Text = "admin";
-        var passBox = Ui.PasswordInput("Пароль");
+        var passBox = new PasswordBox { PlaceholderText = "Пароль" };
         passBox.Password = "admin";
-        var error = Ui.Text("Неверный логин или пароль.", 12.5, Ui.Danger);
+        var error = Ui.Muted("Неверный логин или пароль.", 12.5);
+        error.Foreground = Ui.Brush(Ui.Danger);
         error.Visibility = Visibility.Collapsed;
-        var loginBtn = Ui.Primary("Войти");
+        var loginBtn = Ui.PrimaryButton("Войти");
         loginBtn.HorizontalAlignment = HorizontalAlignment.Stretch;
         loginBtn.Height = 40;
 
@@ -105,7 +110,6 @@ public sealed partial class MainWindow : Window
         form.Children.Add(passBox);
         form.Children.Add(error);
         form.Children.Add(loginBtn);
-        card.Child = form;
         panel.Children.Add(card);
         host.Children.Add(panel);
         SetHost(host);
@@ -116,7 +120,7 @@ public sealed partial class MainWindow : Window
     {
         // First throws if no product has this SKU.
         var product = products.First(p => p.Sku == sku);
-        var line = sales.CreateLine(product, product.BaseUnit, qty, SaleLineKind.Product);
+        var line = sales.CreateLine(product, product.BaseUnit, qty, SaleLineKind.Sale);
         // The paid amount equals the line total, so a demo sale never leaves debt.
         var sale = sales.Checkout(settings.StoreId, admin.Id, demoSession.Id, [line], null,
             Money.Somoni(line.LineTotal.Amount), at, false);
@@ -131,15 +135,5 @@ public sealed partial class MainWindow : Window
         store.RecordSale(sale, deduction, audit, [outbox]);
         // The demo event is marked synced right after it is recorded, so it does not stay Pending.
         store.MarkOutboxSynced([outbox.Id], nowUtc);
-    }
-
-    sealed record SalePaymentPlan(Money PaidNow, Money RemainingDebt, Guid? CustomerId, string? DebtorName, string? DebtorPhone)
-    {
-        /// <summary>
-        /// Example: a total of 120 somoni gives PaidNow 120, RemainingDebt 0 in the same currency,
-        /// and no customer or debtor.
-        /// </summary>
-        public static SalePaymentPlan Paid(Money total) =>
-            new(total, Money.Zero(total.Currency), null, null, null);
     }
 }

@@ -34,7 +34,7 @@ public sealed partial class MainWindow : Window
         {
             // The combo items were added in list order, so the selected index picks the matching
             // unit.
-            var line = sales.CreateLine(product, list[combo.SelectedIndex].Unit, (decimal)qty.Value);
+            var line = sales.CreateLine(product, list[combo.SelectedIndex].Unit, (decimal)qty.Value, SaleLineKind.Sale);
             cart.Add(line);
             RefreshCart();
         }
@@ -48,7 +48,7 @@ public sealed partial class MainWindow : Window
     {
         // The role is checked before the dialog opens, so unauthorised users never enter an
         // amount.
-        if (currentUser is null || !RolePolicy.Can(currentUser.Role, Permission.ManageStore))
+        if (currentUser is null || !RolePolicy.Can(currentUser.Role, Permission.ApplyDiscount))
         {
             ShowInfo("Скидка недоступна для вашей роли.", true);
             return;
@@ -97,7 +97,7 @@ public sealed partial class MainWindow : Window
         foreach (var unit in Enum.GetValues<UnitKind>()) unitCombo.Items.Add(UnitName(unit));
         // The selected index and the enum value are treated as the same number. UnitKind values
         // must therefore run 0, 1, 2… in declaration order.
-        unitCombo.SelectedIndex = (int)(existing?.BaseUnit ?? UnitKind.Item);
+        unitCombo.SelectedIndex = (int)(existing?.BaseUnit ?? UnitKind.Piece);
         panel.Children.Add(unitCombo);
         panel.Children.Add(Ui.Muted("Цена за базовую единицу, TJS"));
         var price = new NumberBox { Value = (double)(existing?.BasePrice.Amount ?? 0), Minimum = 0 };
@@ -108,7 +108,7 @@ public sealed partial class MainWindow : Window
         var materialCombo = new ComboBox { HorizontalAlignment = HorizontalAlignment.Stretch };
         foreach (var material in Enum.GetValues<Material>()) materialCombo.Items.Add(MaterialName(material));
         // The same index-to-enum rule applies to Material.
-        materialCombo.SelectedIndex = (int)(existing?.Material ?? Material.Unknown);
+        materialCombo.SelectedIndex = (int)(existing?.Material ?? Material.Unspecified);
         panel.Children.Add(materialCombo);
         var rating = Ui.LabeledBox(panel, "Давление/температура (необязательно)", existing?.Rating ?? "", "PN16, 90C");
         var category = Ui.LabeledBox(panel, "Категория (необязательно)", existing?.Category ?? "", "Трубы, Фитинги...");
@@ -129,7 +129,7 @@ public sealed partial class MainWindow : Window
         // Keeps only the existing non-base units with a factor other than 1. The entry for the new
         // base unit is rebuilt below, and any other factor-1 entry (such as a replaced old base
         // unit) is dropped, so the list holds one factor-1 unit.
-        var extra = (existing?.Units ?? []).Where(u => u.Unit != baseUnit && u.Factor != 1m).ToList();
+        var extra = (existing?.Units ?? []).Where(u => u.Unit != baseUnit && u.FactorToBase != 1m).ToList();
         // The base unit is always factor 1, sellable and priced at the base price. It reuses its
         // existing Id when that unit was already on the product.
         var units2 = new List<ProductUnit> { new(existing?.Units.FirstOrDefault(u => u.Unit == baseUnit)?.Id ?? Guid.NewGuid(), productId, baseUnit, UnitName(baseUnit), 1m, true, basePrice) };

@@ -136,5 +136,13 @@ public sealed partial class MainWindow
         Money RemainingDebt,
         string? DebtorName,
         string? DebtorPhone,
-        Guid? CustomerId);
+        Guid? CustomerId)
+    {
+        /// <summary>
+        /// Example: a total of 120 somoni gives PaidNow 120, RemainingDebt 0 in the same currency,
+        /// and no customer or debtor.
+        /// </summary>
+        public static SalePaymentPlan Paid(Money total) =>
+            new(total, null, Money.Zero(total.Currency), null, null, null);
+    }
 }

@@ -75,7 +75,7 @@ public sealed partial class MainWindow
         right.Children.Add(new ScrollViewer { Content = cartPanel, MaxHeight = 420 });
         cartTotalText = new TextBlock { FontSize = 24, FontWeight = Microsoft.UI.Text.FontWeights.Bold, Foreground = Ui.Brush(Ui.Accent) };
         right.Children.Add(cartTotalText);
-        Button btnDiscount = Ui.SecondaryButton("Скидка", async (_, _) => await AskDiscountAsync());
+        Button btnDiscount = Ui.SecondaryButton("Скидка", async (_, _) => await EditDiscountAsync());
         Button btnCheckout = Ui.PrimaryButton("Оплата", async (_, _) => await CheckoutAsync());
         // Clearing also drops the discount, so a new receipt never inherits the previous one.
         Button btnClear = Ui.SecondaryButton("Очистить", (_, _) => { cart.Clear(); cartDiscount = null; RefreshCart(); });
@@ -141,38 +141,12 @@ public sealed partial class MainWindow
             Grid.SetColumn(price, 1);
             row.Children.Add(price);
 
-            Button add = Ui.SecondaryButton("+", async (_, _) => await AddToCartAsync(product));
+            Button add = Ui.SecondaryButton("+", async (_, _) => await AddLineAsync(product));
             Grid.SetColumn(add, 2);
             row.Children.Add(add);
 
             posProductList.Children.Add(Ui.Card(row, 14));
         }
-    }
-
-    /// <summary>
-    /// Products that don't track stock go in with quantity 1 and no prompt. Adding the same product
-    /// again makes a separate line rather than raising the existing one.
-    /// </summary>
-    private async Task AddToCartAsync(Product product)
-    {
-        decimal qty = 1m;
-        if (product.TracksStock)
-        {
-            string raw = Ui.InputDouble(this, $"Количество: {product.NameRu}", "Количество", 1, "Продать", "Отмена") ?? string.Empty;
-            // Cancel, unparseable text, zero or a negative number leave the cart unchanged.
-            if (!decimal.TryParse(raw, out qty) || qty <= 0)
-            {
-                return;
-            }
-        }
-
-        // The price is fixed when the line is added, so later price changes don't reach lines
-        // already in the cart.
-        decimal price = product.BasePrice.Amount;
-
-        cart.Add(new SaleLine(Guid.NewGuid(), product.Id, product.NameRu, qty, product.Unit,
-            new Money(price, Money.DefaultCurrency), SaleLineKind.Product, 0m, Array.Empty<string>()));
-        RefreshCart();
     }
 
     private void RefreshCart()
@@ -216,33 +190,6 @@ public sealed partial class MainWindow
             : $"Итого: {Ui.Tjs(subtotal)}";
     }
 
-    private async Task AskDiscountAsync()
-    {
-        // Cancel keeps the current discount. A bad type, an unparseable value or a value of zero
-        // or less removes it.
-        var typeRaw = await Ui.InputMultiAsync(this, "Тип скидки", new List<(string, string?, bool)>
-        {
-            ("Тип (0 - фиксированная, 1 - процент)", cartDiscount?.Type.ToString() ?? "0", false),
-            ("Значение (сумма или %)", cartDiscount?.Amount.ToString("0.##"), false)
-        }, "OK", "Отмена");
-        if (typeRaw is null)
-        {
-            return;
-        }
-        string typeText = Ui.GetInput(typeRaw, "Тип (0 - фиксированная, 1 - процент)");
-        string valueText = Ui.GetInput(typeRaw, "Значение (сумма или %)");
-        // Enum.TryParse accepts either the enum name or its numeric value, which is what the
-        // prompt asks for.
-        if (!Enum.TryParse(typeText?.Trim(), out DiscountType discountType) || !decimal.TryParse(valueText?.Trim(), out decimal value) || value <= 0)
-        {
-            cartDiscount = null;
-            RefreshCart();
-            return;
-        }
-        cartDiscount = new Discount(discountType, value);
-        RefreshCart();
-    }
-
     /// <summary>
     /// Takes payment for the cart and records the sale. It does nothing without a signed-in user
     /// and an open session, and it refuses an empty cart.
@@ -284,7 +231,7 @@ public sealed partial class MainWindow
         try
         {
             // Partial payment is allowed only when the plan leaves a positive debt.
-            SaleTransaction sale = sales.Checkout(settings.StoreId, currentUser.Id, session.Id, cart.ToList(), cartDiscount, plan.PaidNow, DateTimeOffset.UtcNow, allowPartialPayment: plan.RemainingDebt.Amount > 0);
+            SaleTransaction sale = sales.Checkout(settings.StoreId, currentUser.Id, session.Id, cart.ToList(), cartDiscount, plan.PaidNow, DateTimeOffset.UtcNow, allowUnderpayment: plan.RemainingDebt.Amount > 0);
 
             // Deduct stock FIFO per product line.
             IReadOnlyList<InventoryLot> allLots = store.ListLots();
@@ -294,7 +241,7 @@ public sealed partial class MainWindow
             // the same product can't both take the same stock.
             List<InventoryLot> workingLots = allLots.ToList();
             // Only product lines move stock.
-            foreach (SaleLine saleLine in cart.Where(l => l.Kind == SaleLineKind.Product))
+            foreach (SaleLine saleLine in cart.Where(l => l.Kind == SaleLineKind.Sale))
             {
                 Product product = store.GetProduct(saleLine.ProductId) ?? throw new PlumberDomainException("Товар не найден: " + saleLine.ProductNameRu + ".");
                 InventoryDeduction deduction = inventory.DeductFifo(product, workingLots, saleLine.Unit, saleLine.Quantity, InventoryMovementReason.Sale, sale.Id, currentUser.Id, sale.CompletedAtUtc, true);
@@ -311,12 +258,12 @@ public sealed partial class MainWindow
                 movements.AddRange(deduction.Movements);
             }
 
-            AuditEvent audit = AuditEvent.Create(settings.StoreId, currentUser.Id, session.Id, AuditAction.Sale, "Sale", sale.Id, sale.CompletedAtUtc, new { Total = sale.Total.Amount, LinesCount = cart.Count }, store.GetLastAuditHash());
+            AuditEvent audit = AuditEvent.Create(settings.StoreId, currentUser.Id, session.Id, AuditAction.SaleCompleted, "Sale", sale.Id, sale.CompletedAtUtc, new { Total = sale.Total.Amount, LinesCount = cart.Count }, store.GetLastAuditHash());
 
             string payload = System.Text.Json.JsonSerializer.Serialize(new SaleCompletedPayload(sale.Id, sale.Total.Amount, sale.Total.Currency, sale.CompletedAtUtc, cart.Count), WebJson);
             // The key is built from the sale id, so every event made for this sale carries the
             // same one.
-            SyncOutboxEvent saleEvent = new(Guid.NewGuid(), settings.StoreId, session.Id, SyncEventType.SaleCompleted, "Sale", sale.Id, payload, $"sale-{sale.Id}", SyncEventStatus.Pending, sale.CompletedAtUtc);
+            SyncOutboxEvent saleEvent = new(Guid.NewGuid(), settings.StoreId, session.Id, SyncEventType.SaleCompleted, "Sale", sale.Id, payload, $"sale-{sale.Id}", SyncEventStatus.Pending, sale.CompletedAtUtc, null, null);
             // The sale, stock changes, audit entry and sync event go to the store in one call.
             // Debt records are written separately, after it.
             store.RecordSale(sale, new InventoryDeduction(updatedLots, movements), audit, new[] { saleEvent });
@@ -324,6 +271,8 @@ public sealed partial class MainWindow
             // Create debt record if debt remains
             if (plan.RemainingDebt.Amount > 0)
             {
+                // The debt opens at the full total; the payment booked below brings it down to
+                // what is left.
                 var debtAccount = new CustomerDebtAccount(
                     Guid.NewGuid(),
                     settings.StoreId,
@@ -332,8 +281,8 @@ public sealed partial class MainWindow
                     plan.DebtorName,
                     plan.DebtorPhone,
                     sale.Total,
-                    plan.PaidNow,
-                    plan.RemainingDebt,
+                    Money.Zero(sale.Total.Currency),
+                    sale.Total,
                     sale.CompletedAtUtc,
                     null,
                     currentUser.Id

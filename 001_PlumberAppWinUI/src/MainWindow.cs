@@ -25,7 +25,7 @@ public sealed partial class MainWindow : Window
         // Last sale is taken from the full history, not the 30-day window, so days-since-sale can
         // exceed the window. Only stock sales count.
         var lastSaleByProduct = history
-            .SelectMany(s => s.Lines.Where(l => l.Kind == SaleLineKind.SaleFromStock)
+            .SelectMany(s => s.Lines.Where(l => l.Kind == SaleLineKind.Sale)
                 .Select(l => (l.ProductId, s.CompletedAtUtc)))
             .GroupBy(x => x.ProductId)
             .ToDictionary(g => g.Key, g => g.Max(x => x.CompletedAtUtc));
@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
         foreach (var product in products)
         {
             var productLines = window
-                .SelectMany(s => s.Lines.Where(l => l.ProductId == product.Id && l.Kind == SaleLineKind.SaleFromStock))
+                .SelectMany(s => s.Lines.Where(l => l.ProductId == product.Id && l.Kind == SaleLineKind.Sale))
                 .ToList();
             var unitsSold = productLines.Sum(l => (double)l.QuantityBase);
             var revenue = productLines.Sum(l => (double)l.LineTotal.Amount);
@@ -70,9 +70,9 @@ public sealed partial class MainWindow : Window
         // Lots already expired are excluded. Both ends of the 7-day range are inclusive, so a lot
         // expiring today shows 0 days left.
         var nearExpiry = lots
-            .Where(l => l.ExpiresOn is { } exp && exp >= asOf && exp <= asOf.AddDays(7) && l.QuantityBase > 0)
+            .Where(l => l.ExpirationDate is { } exp && exp >= asOf && exp <= asOf.AddDays(7) && l.QuantityBase > 0)
             .Select(l => new NearExpiryItem(l.ProductId, ProductName(l.ProductId), (double)l.QuantityBase,
-                (double)l.QuantityBase * UnitCostFor(l.ProductId), l.ExpiresOn!.Value.DayNumber - asOf.DayNumber))
+                (double)l.QuantityBase * UnitCostFor(l.ProductId), l.ExpirationDate!.Value.DayNumber - asOf.DayNumber))
             .ToList();
 
         var users = store.ListUsers().ToDictionary(u => u.Id, u => u.DisplayName);
@@ -104,11 +104,11 @@ public sealed partial class MainWindow : Window
             .Select(g => new CategoryRevenue(g.Key, g.Sum(x => x.Item2)))
             .ToList();
 
-        var debts = store.ListCustomerDebts(onlyOpen: true);
+        var debts = store.ListCustomerDebts(openOnly: true);
         // A debt is overdue once it is RecoOverdueDebtDays old. A creation time in the future is
         // clamped to 0 days.
         var overdue = debts.Where(d => d.CreatedAtUtc <= nowUtc.AddDays(-RecoOverdueDebtDays))
-            .Select(d => new OverdueDebt(d.CustomerName, (double)d.RemainingAmount.Amount,
+            .Select(d => new OverdueDebt(d.DebtorName, (double)d.RemainingAmount.Amount,
                 Math.Max(0, (int)(nowUtc - d.CreatedAtUtc).TotalDays)))
             .ToList();
 
@@ -148,7 +148,7 @@ public sealed partial class MainWindow : Window
             title.Foreground = Ui.Brush(action.Priority switch
             {
                 ReorderPriority.Critical => Ui.Danger,
-                ReorderPriority.Warning => Ui.Accent,
+                ReorderPriority.High => Ui.Accent,
                 _ => Ui.TextPrimary,
             });
             row.Children.Add(title);
@@ -190,7 +190,7 @@ public sealed partial class MainWindow : Window
         var title = Ui.Body(insight.Title, true);
         title.Foreground = Ui.Brush(insight.Severity switch
         {
-            InsightSeverity.Danger => Ui.Danger,
+            InsightSeverity.Critical => Ui.Danger,
             InsightSeverity.Warning => Ui.Accent,
             _ => Ui.TextPrimary,
         });

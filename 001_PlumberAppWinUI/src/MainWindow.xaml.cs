@@ -6,22 +6,9 @@ using System.Security.Cryptography;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
-using Plumber.Application.Auth;
-using Plumber.Application.Catalog;
-using Plumber.Application.Inventory;
-using Plumber.Application.Invoices;
-using Plumber.Application.Licensing;
-using Plumber.Application.Reports;
-using Plumber.Application.Safety;
 using Plumber.Application.Recommendations;
-using Plumber.Application.Sales;
-using Plumber.Application.Script;
-using Plumber.Application.Updates;
-using Plumber.Application.Workshop;
 using Plumber.Domain;
 using Plumber.Domain.Inventory;
-using Plumber.Domain.Ports;
-using Plumber.Domain.Projects;
 using Plumber.Domain.Sales;
 using Plumber.Domain.Security;
 using Plumber.Infrastructure.Http;
@@ -46,9 +33,9 @@ public sealed partial class MainWindow : Window
         var title = Ui.H1("Товары");
         Grid.SetColumn(title, 0);
         header.Children.Add(title);
-        // Users who are not signed in or lack ManageProducts get no add button; rows get no edit
+        // Users who are not signed in or lack ManageInventory get no add button; rows get no edit
         // button under the same check.
-        if (currentUser != null && RolePolicy.Can(currentUser.Role, Permission.ManageProducts))
+        if (currentUser != null && RolePolicy.Can(currentUser.Role, Permission.ManageInventory))
         {
             var add = Ui.PrimaryButton("Добавить товар", async (_, _) => await EditProductAsync(null));
             add.HorizontalAlignment = HorizontalAlignment.Right;
@@ -112,7 +99,7 @@ public sealed partial class MainWindow : Window
             Grid.SetColumn(price, 1);
             row.Children.Add(price);
 
-            if (currentUser != null && RolePolicy.Can(currentUser.Role, Permission.ManageProducts))
+            if (currentUser != null && RolePolicy.Can(currentUser.Role, Permission.ManageInventory))
             {
                 // Each row's edit handler holds its own product.
                 var productCopy = product;
@@ -131,11 +118,11 @@ public sealed partial class MainWindow : Window
     internal static string UnitName(UnitKind kind) => kind switch
     {
         UnitKind.Piece => "шт",
-        UnitKind.Meter => "метр",
+        UnitKind.Metre => "метр",
         UnitKind.Coil => "бухта",
         UnitKind.Box => "коробка",
         UnitKind.Pack => "упаковка",
-        UnitKind.Liter => "литр",
+        UnitKind.Litre => "литр",
         UnitKind.Kilogram => "кг",
         _ => kind.ToString()
     };
@@ -146,11 +133,11 @@ public sealed partial class MainWindow : Window
         Plumber.Domain.Material.Ppr => "PPR",
         Plumber.Domain.Material.Pvc => "ПВХ",
         Plumber.Domain.Material.Pex => "PEX",
-        Plumber.Domain.Material.Hdpe => "ПНД",
+        Plumber.Domain.Material.Polyethylene => "ПНД",
         Plumber.Domain.Material.Copper => "Медь",
         Plumber.Domain.Material.Brass => "Латунь",
         Plumber.Domain.Material.Steel => "Сталь",
-        Plumber.Domain.Material.Stainless => "Нержавейка",
+        Plumber.Domain.Material.StainlessSteel => "Нержавейка",
         Plumber.Domain.Material.CastIron => "Чугун",
         Plumber.Domain.Material.Ceramic => "Керамика",
         Plumber.Domain.Material.Rubber => "Резина",
@@ -193,7 +180,7 @@ public sealed partial class MainWindow : Window
                 return stack;
             }
             var daily = new Dictionary<Guid, IReadOnlyList<DailySalesPoint>>();
-            foreach (var grp in recentSales.SelectMany(s => s.Lines.Where(l => l.Kind == SaleLineKind.Product)
+            foreach (var grp in recentSales.SelectMany(s => s.Lines.Where(l => l.Kind == SaleLineKind.Sale)
                          .Select(l => (l.ProductId, Day: DateOnly.FromDateTime(s.CompletedAtUtc.UtcDateTime), Q: (double)l.QuantityBase))).GroupBy(x => x.ProductId))
             {
                 // One point per product per UTC calendar day, summing base-unit quantities across
