@@ -267,7 +267,7 @@ public sealed class PosPage : ContentPage
 
         // A new Guid is made per checkout, and the cart is copied so that clearing it below leaves
         // the sale's lines intact. The time is stored in UTC.
-        var sale = new MobileSaleDto(Guid.NewGuid(), cart.ToList(), total, paid, "TJS", DateTimeOffset.UtcNow);
+        var sale = new MobileSaleRequest(Guid.NewGuid(), cart.ToList(), total, paid, "TJS", DateTimeOffset.UtcNow);
         var change = paid - total;
 
         if (await api.PushSaleAsync(sale))

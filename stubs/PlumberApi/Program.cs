@@ -191,7 +191,8 @@ internal sealed class StubState(List<StubAccount> accounts, string? releasesDir)
             .Where(f => f.name.StartsWith(channel + "-", StringComparison.Ordinal))
             .Select(f => (f.path, f.name, version: Version.TryParse(Path.GetFileNameWithoutExtension(f.name)[(channel.Length + 1)..], out var v) ? v : null))
             .Where(f => f.version is not null)
-            .MaxBy(f => f.version);
+            .OrderByDescending(f => f.version)
+            .FirstOrDefault();
         if (latest.path is null) return null;
         using var file = File.OpenRead(latest.path);
         return new ReleaseDto(latest.version!.ToString(), channel, $"{baseUrl}/api/releases/files/{Uri.EscapeDataString(latest.name)}",
