@@ -59,28 +59,8 @@ public sealed class PlumberSelfUpdater(string apiBaseUrl)
         Directory.CreateDirectory(UpdatesDirectory);
         var fileName = Path.GetFileName(new Uri(info.DownloadUrl).LocalPath);
         var partial = Path.Combine(UpdatesDirectory, fileName + ".download");
-        using (var response = await http.GetAsync(info.DownloadUrl, HttpCompletionOption.ResponseHeadersRead))
-        {
-            response.EnsureSuccessStatusCode();
-            var length = response.Content.Headers.ContentLength;
-            await using var source = await response.Content.ReadAsStreamAsync();
-            await using var target = File.Create(partial);
-            var buffer = new byte[81920];
-            long done = 0;
-            int read;
-            while ((read = await source.ReadAsync(buffer)) > 0)
-            {
-                await target.WriteAsync(buffer.AsMemory(0, read));
-                done += read;
-                progress(length is > 0 ? $"Скачивание: {done * 100 / length.Value}%" : $"Скачано {done / 1024} КБ");
-            }
-        }
-
-        string hash;
-        await using (var file = File.OpenRead(partial))
-        {
-            hash = Convert.ToHexString(await SHA256.HashDataAsync(file));
-        }
+        var hash = await DownloadAsync(http, info.DownloadUrl, partial, (done, length) =>
+            progress(length is > 0 ? $"Скачивание: {done * 100 / length.Value}%" : $"Скачано {done / 1024} КБ"));
 
         if (!string.Equals(hash, info.Sha256, StringComparison.OrdinalIgnoreCase))
         {
@@ -92,6 +72,33 @@ public sealed class PlumberSelfUpdater(string apiBaseUrl)
         File.Move(partial, staged, overwrite: true);
         await File.WriteAllTextAsync(StagedInfoPath, JsonSerializer.Serialize(new { info.Version, File = staged }, Json));
         return $"Версия {info.Version} скачана и готова к установке.";
+    }
+
+    /// <summary>
+    /// Downloads url into path, reporting bytes done and the total when known, and returns the
+    /// file's SHA-256 as hex. The phone's updater downloads the same way.
+    /// </summary>
+    public static async Task<string> DownloadAsync(HttpClient http, string url, string path, Action<long, long?> progress)
+    {
+        using (var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
+        {
+            response.EnsureSuccessStatusCode();
+            var length = response.Content.Headers.ContentLength;
+            await using var source = await response.Content.ReadAsStreamAsync();
+            await using var target = File.Create(path);
+            var buffer = new byte[81920];
+            long done = 0;
+            int read;
+            while ((read = await source.ReadAsync(buffer)) > 0)
+            {
+                await target.WriteAsync(buffer.AsMemory(0, read));
+                done += read;
+                progress(done, length);
+            }
+        }
+
+        await using var file = File.OpenRead(path);
+        return Convert.ToHexString(await SHA256.HashDataAsync(file));
     }
 
     /// <summary>Starts the staged installer and ends this program; a start that fails leaves the marker.</summary>

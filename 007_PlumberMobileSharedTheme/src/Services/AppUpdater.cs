@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using System.Security.Cryptography;
 using System.Text.Json;
 using Plumber.Application.Billing;
 using Plumber.Infrastructure.Http;
@@ -54,33 +53,16 @@ public sealed class AppUpdater
 
             Set(UpdateState.Downloading, $"Скачивание версии {release.Version}...");
             var file = Path.Combine(FileSystem.CacheDirectory, Path.GetFileName(new Uri(release.DownloadUrl).LocalPath));
-            using (var response = await Http.GetAsync(release.DownloadUrl, HttpCompletionOption.ResponseHeadersRead))
+            var hash = await PlumberSelfUpdater.DownloadAsync(Http, release.DownloadUrl, file, (done, length) =>
             {
-                response.EnsureSuccessStatusCode();
-                var length = response.Content.Headers.ContentLength ?? 0;
-                await using var source = await response.Content.ReadAsStreamAsync();
-                await using var target = File.Create(file);
-                var buffer = new byte[81920];
-                long done = 0;
-                int read;
-                while ((read = await source.ReadAsync(buffer)) > 0)
-                {
-                    await target.WriteAsync(buffer.AsMemory(0, read));
-                    done += read;
-                    Progress = length > 0 ? (double)done / length : 0;
-                    StateChanged?.Invoke();
-                }
-            }
-
-            await using (var stream = File.OpenRead(file))
+                Progress = length is > 0 ? (double)done / length.Value : 0;
+                StateChanged?.Invoke();
+            });
+            if (!string.Equals(hash, release.Sha256, StringComparison.OrdinalIgnoreCase))
             {
-                if (!string.Equals(Convert.ToHexString(await SHA256.HashDataAsync(stream)), release.Sha256, StringComparison.OrdinalIgnoreCase))
-                {
-                    stream.Close();
-                    File.Delete(file);
-                    Set(UpdateState.Failed, "Обновление отклонено: контрольная сумма не совпала.");
-                    return;
-                }
+                File.Delete(file);
+                Set(UpdateState.Failed, "Обновление отклонено: контрольная сумма не совпала.");
+                return;
             }
 
             downloadedFile = file;
