@@ -8,7 +8,6 @@ using Plumber.Infrastructure.Http;
 
 namespace Plumber.Tests.Server;
 
-[Collection("updates")]
 public class ServerAndClientTests(StubServer server) : IClassFixture<StubServer>
 {
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
