@@ -18,7 +18,6 @@ public static class SessionState
     public static string Token => Preferences.Get(Prefix + "token", string.Empty);
     public static string DisplayName => Preferences.Get(Prefix + "displayName", string.Empty);
     public static string BusinessName => Preferences.Get(Prefix + "businessName", string.Empty);
-    public static string Role => Preferences.Get(Prefix + "role", string.Empty);
     public static Guid UserId => Guid.TryParse(Preferences.Get(Prefix + "userId", string.Empty), out var id) ? id : Guid.Empty;
     public static Guid StoreId => Guid.TryParse(Preferences.Get(Prefix + "storeId", string.Empty), out var id) ? id : Guid.Empty;
     public static Guid BusinessId => Guid.TryParse(Preferences.Get(Prefix + "businessId", string.Empty), out var id) ? id : Guid.Empty;
@@ -29,7 +28,6 @@ public static class SessionState
     {
         Preferences.Set(Prefix + "token", login.Token);
         Preferences.Set(Prefix + "displayName", login.DisplayName);
-        Preferences.Set(Prefix + "role", login.Role);
         Preferences.Set(Prefix + "userId", login.UserId.ToString());
         Preferences.Set(Prefix + "storeId", login.StoreId.ToString());
         Preferences.Set(Prefix + "businessId", login.BusinessId.ToString());
@@ -38,7 +36,7 @@ public static class SessionState
     /// <summary>Forgets the owner; the server address stays.</summary>
     public static void Clear()
     {
-        foreach (var key in new[] { "token", "displayName", "businessName", "role", "userId", "storeId", "businessId" })
+        foreach (var key in new[] { "token", "displayName", "businessName", "userId", "storeId", "businessId" })
             Preferences.Remove(Prefix + key);
     }
 }
