@@ -136,53 +136,56 @@ public sealed partial class MainWindow : Window
     private async Task SyncNowAsync()
     {
         var pending = store.ListPendingOutbox();
-        // With nothing pending the method stops here, so the catalog push and the phone-sale pull
-        // below run only when there is something to send.
-        if (pending.Count == 0)
-        {
-            ShowInfo("Все данные уже отправлены.");
-            return;
-        }
         if (apiToken is null)
         {
             ShowInfo("Нет соединения с сервером — данные будут отправлены позже.", isError: true);
             return;
         }
 
-        var request = new SyncPushRequest(settings.StoreId,
-            pending.Select(SyncEventDto.From).ToList());
-        var response = await api.PushSyncAsync(apiToken, request);
-        if (response is null)
+        // The outbox push and the marking of its results run only when something is pending; the
+        // catalog push and the phone-sale pull below run on every sync that has a token.
+        SyncPushResponse? response = null;
+        List<Guid> doneIds = [];
+        if (pending.Count > 0)
         {
-            ShowInfo("Сервер недоступен. Данные сохранены локально и будут отправлены позже.", isError: true);
-            return;
+            var request = new SyncPushRequest(settings.StoreId,
+                pending.Select(SyncEventDto.From).ToList());
+            response = await api.PushSyncAsync(apiToken, request);
+            if (response is null)
+            {
+                ShowInfo("Сервер недоступен. Данные сохранены локально и будут отправлены позже.", isError: true);
+                return;
+            }
+
+            var now = DateTimeOffset.UtcNow;
+            // A "Duplicate" result means the server already holds the event, so it is marked synced
+            // just like an accepted one.
+            doneIds = response.Results
+                .Where(r => r.Outcome is "Accepted" or "Duplicate").Select(r => r.EventId).ToList();
+            if (doneIds.Count > 0) store.MarkOutboxSynced(doneIds, now);
+            foreach (var r in response.Results.Where(r => r.Outcome == "Rejected"))
+                store.MarkOutboxFailed(r.EventId, r.Error ?? "rejected");
+
+            // The sync time advances even when some events were rejected. Rejected events are marked
+            // failed rather than left pending.
+            settings.LastSyncAtUtc = now;
+            SettingsStore.Save(settings);
         }
-
-        var now = DateTimeOffset.UtcNow;
-        // A "Duplicate" result means the server already holds the event, so it is marked synced
-        // just like an accepted one.
-        var doneIds = response.Results
-            .Where(r => r.Outcome is "Accepted" or "Duplicate").Select(r => r.EventId).ToList();
-        if (doneIds.Count > 0) store.MarkOutboxSynced(doneIds, now);
-        foreach (var r in response.Results.Where(r => r.Outcome == "Rejected"))
-            store.MarkOutboxFailed(r.EventId, r.Error ?? "rejected");
-
-        // The sync time advances even when some events were rejected. Rejected events are marked
-        // failed rather than left pending.
-        settings.LastSyncAtUtc = now;
-        SettingsStore.Save(settings);
-        // Runs after the outbox push and only once the server has answered it. A failed catalog
-        // push only adds a note to the message.
+        // Runs after the outbox push, once the server has answered it, or at once when nothing is
+        // pending. A failed catalog push only adds a note to the message.
         var catalogPushed = await PushCatalogSnapshotAsync();
         var pulled = await PullMobileSalesAsync();
         var stillPending = store.ListPendingOutbox().Count;
         if (syncStatusText is not null) syncStatusText.Text = SyncStatusLine(stillPending);
         var pulledNote = pulled > 0 ? $" · с телефона: {pulled}" : string.Empty;
         var catalogNote = catalogPushed ? string.Empty : " · каталог не отправлен";
-        ShowInfo(response.Rejected == 0
-            ? $"Синхронизация завершена: отправлено {doneIds.Count}{pulledNote}{catalogNote}."
-            : $"Отправлено {doneIds.Count}, отклонено {response.Rejected} — см. журнал.",
-            isError: response.Rejected > 0);
+        if (response is null)
+            ShowInfo($"Все данные уже отправлены.{pulledNote}{catalogNote}");
+        else
+            ShowInfo(response.Rejected == 0
+                ? $"Синхронизация завершена: отправлено {doneIds.Count}{pulledNote}{catalogNote}."
+                : $"Отправлено {doneIds.Count}, отклонено {response.Rejected} — см. журнал.",
+                isError: response.Rejected > 0);
     }
 
     private async Task<bool> PushCatalogSnapshotAsync()
