@@ -49,21 +49,22 @@ public static class ReorderPlanner
 
         double seasonalDemand = velocity * leadTime;
         double coverDemand = velocity * policy.CoverHorizonDays * seasonalAdjustment; // R, сезонный спрос
-        // Lead-time demand plus the seasonal cover window, minus stock and stock on order, never
-        // below zero. Example: v 4, L 3, H 14, adjustment 1, stock 30 gives 12 + 56 − 30 = 38.
-        double demand = Math.Max(0, seasonalDemand + coverDemand - stock - onOrder);   // A
+        // Lead-time demand, safety stock and the seasonal cover window, minus stock and stock on
+        // order, never below zero. Example: v 4, L 3, H 14, no deviation, adjustment 1, stock 30
+        // gives 12 + 2.4 + 56 − 30 = 40.4.
+        double demand = Math.Max(0, seasonalDemand + safety + coverDemand - stock - onOrder);   // A
 
         // Срок годности как ограничение сверху: не заказываем больше, чем velocity × срок годности
         // за вычетом остатка и заказанного.
         double velocityDemand = velocity * policy.DefaultShelfLifeDays;
-        // Shelf-life ceiling. Example: shelf life 10 days gives 40 − 30 = 10, so 38 is cut to 10
+        // Shelf-life ceiling. Example: shelf life 10 days gives 40 − 30 = 10, so 40.4 is cut to 10
         // and ExpiryCapped is set.
         double unconstrained = Math.Max(0, velocityDemand - stock - onOrder);
         double capped = Math.Min(demand, unconstrained);
         // Eps keeps floating-point noise from raising the flag when the ceiling was not reached.
         bool expiryCapped = capped + Eps < demand;
 
-        // Rounds up to whole packs. Example: 38 with pack 6 gives 7 packs, or 42 units.
+        // Rounds up to whole packs. Example: 40.4 with pack 6 gives 7 packs, or 42 units.
         int rawPacks = capped > Eps ? (int)Math.Ceiling(capped / packBase) : 0;
         // The minimum applies to the pack count and only when something is ordered; a zero order
         // stays zero.

@@ -29,12 +29,13 @@ public class ReorderTests
         };
         var sales = new Dictionary<Guid, IReadOnlyList<DailySalesPoint>> { [product.Id] = Daily(30, _ => 4) };
 
-        // v 4, L 3, H 14, stock 30: 12 + 56 − 30 = 38 units, at the lots' average cost (20 + 100) / 30 = 4.
+        // v 4, L 3, H 14, stock 30: 12 + 2.4 safety + 56 − 30 = 40.4, so 41 units, at the lots'
+        // average cost (20 + 100) / 30 = 4.
         var s = Assert.Single(ReorderEngine.Build([product], [], [], lots, sales, ReorderPolicy.Default, AsOf));
-        Assert.Equal(38, s.SuggestedQtyBase);
-        Assert.Equal(38, s.SuggestedQtyPacks);
+        Assert.Equal(41, s.SuggestedQtyBase);
+        Assert.Equal(41, s.SuggestedQtyPacks);
         Assert.Equal(4, s.UnitPrice);
-        Assert.Equal(152, s.EstimatedCost);
+        Assert.Equal(164, s.EstimatedCost);
         Assert.Equal(7.5, s.DaysLeft);
         Assert.Empty(s.Flags);
         Assert.Equal(ReorderPriority.Medium, s.Priority);
@@ -48,7 +49,7 @@ public class ReorderTests
             new SupplierCatalogItem(Guid.NewGuid(), supplier.Id, product.Id, Money.Somoni(1m), false),
         };
         var withOffer = Assert.Single(ReorderEngine.Build([product], [supplier], offers, lots, sales, ReorderPolicy.Default, AsOf));
-        Assert.Equal(114, withOffer.EstimatedCost);
+        Assert.Equal(123, withOffer.EstimatedCost);
         Assert.Equal("Valtec TJ", withOffer.SupplierName);
 
         // No stock and no sales: no suggestion at all.
@@ -68,7 +69,11 @@ public class ReorderTests
         Assert.Equal([ReorderFlag.NearExpiry], near.Flags);
         Assert.Equal(15, near.UrgencyScore);
 
-        // Shelf life 10 days: 4 × 10 − 30 = 10 instead of 38.
+        // A deviation of 2 gives 1.65 × 2 × √3 ≈ 5.7 of safety stock: 12 + 5.7 + 56 − 30, so 44.
+        var variable = ReorderPlanner.Plan(Input(new(4, 2, null, 60, 0, TrendDirection.Flat), 30), ReorderPolicy.Default, AsOf);
+        Assert.Equal(44, variable.SuggestedQtyBase);
+
+        // Shelf life 10 days: 4 × 10 − 30 = 10 instead of 40.4.
         var capped = ReorderPlanner.Plan(Input(Forecast(4), 30), ReorderPolicy.Default with { DefaultShelfLifeDays = 10 }, AsOf);
         Assert.Equal(10, capped.SuggestedQtyBase);
         Assert.Contains(ReorderFlag.ExpiryCapped, capped.Flags);
