@@ -103,9 +103,10 @@ public sealed class MorePage : ContentPage
             });
         }
 
-        // Each new MorePage adds another handler to the static updater and none is removed here,
-        // so older pages keep receiving updates.
-        Updater.StateChanged += SyncUpdateUi;
+        // The page follows the static updater only while it is shown, so a page that was left
+        // holds no handler there; showing it again catches up with the current state at once.
+        Appearing += (s, e) => { Updater.StateChanged += SyncUpdateUi; SyncUpdateUi(); };
+        Disappearing += (s, e) => Updater.StateChanged -= SyncUpdateUi;
         updateButton.Clicked += async (s, e) =>
         {
             // The same button installs when a download is ready and otherwise starts a check.
