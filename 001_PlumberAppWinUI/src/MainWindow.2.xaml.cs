@@ -77,8 +77,8 @@ public sealed partial class MainWindow : Window
 
         // Debts customers owe the store. They sit outside the revenue card above on
         // purpose: this view is about money the till actually took today.
-        var debts = store.ListCustomerDebts(openOnly: false);
-        // The whole debt section, heading included, is omitted when there are no debts.
+        var debts = store.ListCustomerDebts(openOnly: true);
+        // The whole debt section, heading included, is omitted when no debt is open.
         if (debts.Count > 0)
         {
             stack.Children.Add(Ui.H2("Долги · " + Ui.Tjs(debts.Sum(d => d.RemainingAmount.Amount))));

@@ -17,6 +17,12 @@ public sealed partial class MainWindow : Window
         container.Children.Add(Ui.Muted("Сумма погашения, TJS", 13));
         container.Children.Add(amount);
         if (await Dialog("Погашение долга", container, "Принять оплату").ShowAsync() != ContentDialogResult.Primary) return;
+        // A cleared box gives NaN, which has no decimal value.
+        if (double.IsNaN(amount.Value))
+        {
+            ShowInfo("Укажите сумму погашения.", true);
+            return;
+        }
         store.AddCustomerDebtPayment(new Plumber.Domain.Finance.CustomerDebtPayment(
             Guid.NewGuid(),
             settings.StoreId,
@@ -70,6 +76,14 @@ public sealed partial class MainWindow : Window
             return;
         }
 
+        // A cleared box gives NaN, which has no decimal value: a receipt needs a quantity, and a
+        // cleared cost counts as 0.
+        if (double.IsNaN(qtyBox.Value))
+        {
+            ShowInfo("Укажите количество.", true);
+            return;
+        }
+
         // Combo items were added in the same order as products, so the selected index maps
         // straight into the list.
         var product = products[productBox.SelectedIndex];
@@ -80,7 +94,7 @@ public sealed partial class MainWindow : Window
             settings.StoreId,
             product.Id,
             (decimal)qtyBox.Value,
-            Money.Somoni((decimal)costBox.Value),
+            Money.Somoni(double.IsNaN(costBox.Value) ? 0m : (decimal)costBox.Value),
             now)
             {
             // A blank batch number is stored as null rather than an empty string.
@@ -141,7 +155,8 @@ public sealed partial class MainWindow : Window
         SalePaymentPlan BuildPlan(out string errorText)
         {
             errorText = null;
-            decimal paidAmount = (decimal)paidBox.Value;
+            // A cleared box gives NaN and counts as nothing paid.
+            decimal paidAmount = double.IsNaN(paidBox.Value) ? 0m : (decimal)paidBox.Value;
             if (paidAmount < 0)
             {
                 errorText = "Оплаченная сумма не может быть отрицательной.";
@@ -185,6 +200,13 @@ public sealed partial class MainWindow : Window
                 phone = selectedCustomer.Phone ?? "";
             }
 
+            // Whatever is left unpaid becomes a debt, which needs someone to owe it.
+            if (paidAmount < totalDue && string.IsNullOrWhiteSpace(name) && string.IsNullOrWhiteSpace(phone))
+            {
+                errorText = "Для долга укажите имя или телефон должника.";
+                return null;
+            }
+
             return new SalePaymentPlan(
                 Money.Somoni(paidAmount),
                 null,
@@ -204,10 +226,11 @@ public sealed partial class MainWindow : Window
                 paidBox.Value = isDebt ? 0 : (double)totalDue;
             }
 
-            customerCombo.IsEnabled = !isPartial;
-            // In debt mode the name and phone boxes show only while no existing customer is
-            // selected.
-            bool needsCustomer = isPartial || (isDebt && customerCombo.SelectedIndex <= 0);
+            // Debt and partial payment both open a debt, so both can pick an existing customer.
+            customerCombo.IsEnabled = isPartial || isDebt;
+            // In debt and partial mode the name and phone boxes show only while no existing
+            // customer is selected.
+            bool needsCustomer = (isPartial || isDebt) && customerCombo.SelectedIndex <= 0;
             nameBox.Visibility = needsCustomer ? Visibility.Visible : Visibility.Collapsed;
             phoneBox.Visibility = needsCustomer ? Visibility.Visible : Visibility.Collapsed;
             hint.Visibility = needsCustomer ? Visibility.Visible : Visibility.Collapsed;
@@ -258,8 +281,17 @@ public sealed partial class MainWindow : Window
             return null;
         }
 
-        // Remaining debt is forced to zero, so a cash sale never leaves a debt.
-        return SalePaymentPlan.Paid(Money.Somoni((decimal)receivedBox.Value)) with
+        // A cash sale never leaves a debt, so less than the total is refused; more is paid with
+        // change. A cleared box gives NaN and counts as nothing received.
+        var received = double.IsNaN(receivedBox.Value) ? 0m : (decimal)receivedBox.Value;
+        if (received < totalDue)
+        {
+            ShowInfo("Получено меньше суммы к оплате.", true);
+            return null;
+        }
+
+        // Remaining debt is zero, so a cash sale never leaves a debt.
+        return SalePaymentPlan.Paid(Money.Somoni(received)) with
         {
             RemainingDebt = Money.Zero("TJS")
         };

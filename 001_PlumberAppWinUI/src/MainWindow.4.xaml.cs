@@ -43,9 +43,7 @@ public sealed partial class MainWindow : Window
         card.Width = 360;
         card.HorizontalAlignment = HorizontalAlignment.Stretch;
         var userBox = new TextBox { PlaceholderText = "Логин" };
-        userBox.Text = "admin";
         var passBox = new PasswordBox { PlaceholderText = "Пароль" };
-        passBox.Password = "admin";
         var error = Ui.Muted("Неверный логин или пароль.", 12.5);
         error.Foreground = Ui.Brush(Ui.Danger);
         error.Visibility = Visibility.Collapsed;
@@ -71,13 +69,18 @@ public sealed partial class MainWindow : Window
                 }
             }
             // Cache the account on the first online sign-in, with a local hash of this password,
-            // so later sign-ins work without the server. An existing cached account is left
-            // unchanged.
+            // so later sign-ins work without the server. An existing cached account keeps its
+            // record, and only takes the hash of a password the server has just accepted.
             var user = store.GetUserByUserName(userName);
             if (user is null && online is not null)
             {
                 user = new UserAccount(online.UserId, online.StoreId, userName, online.DisplayName,
                     Enum.Parse<UserRole>(online.Role), true, PasswordHasher.Hash(pass));
+                store.UpsertUser(user);
+            }
+            else if (user is not null && online is not null && !PasswordHasher.Verify(pass, user.PasswordHash))
+            {
+                user = user with { PasswordHash = PasswordHasher.Hash(pass) };
                 store.UpsertUser(user);
             }
             // The password is always checked against the cached hash, even after the server

@@ -30,6 +30,12 @@ public sealed partial class MainWindow : Window
         var result = await Dialog(product.NameRu, panel, "В чек", "Отмена").ShowAsync();
         // This stops indexing into list when nothing is selected.
         if (result != ContentDialogResult.Primary || combo.SelectedIndex < 0) return;
+        // A cleared box gives NaN, which has no decimal value.
+        if (double.IsNaN(qty.Value))
+        {
+            ShowInfo("Укажите количество.", true);
+            return;
+        }
         try
         {
             // The combo items were added in list order, so the selected index picks the matching
@@ -62,9 +68,9 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(reason);
         var result = await Dialog("Скидка", panel, "Применить", "Отмена").ShowAsync();
         if (result != ContentDialogResult.Primary) return;
-        // A zero amount or a blank reason clears the discount instead of rejecting it. For
-        // example, 50 TJS with an empty reason removes any existing discount.
-        cartDiscount = (decimal)amount.Value <= 0 || string.IsNullOrWhiteSpace(reason.Text)
+        // A zero or cleared (NaN) amount or a blank reason clears the discount instead of
+        // rejecting it. For example, 50 TJS with an empty reason removes any existing discount.
+        cartDiscount = double.IsNaN(amount.Value) || (decimal)amount.Value <= 0 || string.IsNullOrWhiteSpace(reason.Text)
             ? null
             : new Discount((decimal)amount.Value, reason.Text.Trim(), currentUser.Id);
         RefreshCart();
@@ -80,6 +86,8 @@ public sealed partial class MainWindow : Window
         // RenderTargetBitmap gives premultiplied BGRA pixels, and the image is tagged at 96 DPI.
         encoder.SetPixelData(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Premultiplied, (uint)bitmap.PixelWidth, (uint)bitmap.PixelHeight, 96, 96, pixels);
         await encoder.FlushAsync();
+        // The encoder leaves the position at the end of the image, so the copy starts from 0.
+        memory.Seek(0);
         // The file is created only after encoding has finished, so a render or encode failure
         // leaves no file behind.
         await using var stream = File.Create(path);
@@ -125,7 +133,8 @@ public sealed partial class MainWindow : Window
         var productId = existing?.Id ?? Guid.NewGuid();
         // This relies on the same index-to-enum mapping used when filling the combo.
         var baseUnit = (UnitKind)unitCombo.SelectedIndex;
-        var basePrice = Money.Somoni((decimal)price.Value);
+        // A cleared box gives NaN and counts as 0, the new product's default.
+        var basePrice = Money.Somoni(double.IsNaN(price.Value) ? 0m : (decimal)price.Value);
         // Keeps only the existing non-base units with a factor other than 1. The entry for the new
         // base unit is rebuilt below, and any other factor-1 entry (such as a replaced old base
         // unit) is dropped, so the list holds one factor-1 unit.

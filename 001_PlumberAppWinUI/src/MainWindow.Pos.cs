@@ -117,7 +117,7 @@ public sealed partial class MainWindow
             .ToList();
         if (products.Count == 0)
         {
-            posProductList.Children.Add(Ui.Muted("Нет товаров. Добавьте их в разделе «Товары» и оприходуйте на «Складе».", 13));
+            posProductList.Children.Add(Ui.Muted(query.Length == 0 ? "Нет товаров. Добавьте их в разделе «Товары» и оприходуйте на «Складе»." : "Ничего не найдено.", 13));
             return;
         }
         foreach (Product product in products)

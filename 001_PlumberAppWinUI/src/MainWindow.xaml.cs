@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Window
         // Reached both when the catalogue is empty and when the search matches nothing.
         if (products.Count == 0)
         {
-            productListPanel.Children.Add(Ui.Muted("Каталог пуст."));
+            productListPanel.Children.Add(Ui.Muted(query.Length == 0 ? "Каталог пуст." : "Ничего не найдено."));
             return;
         }
         foreach (var product in products)
