@@ -1,10 +1,8 @@
-using System.Text.Json.Serialization;
-
 namespace Plumber.Infrastructure.Http;
 
 /// <summary>
-/// Resultado del login.
-/// Contiene el token y los datos del usuario autenticado.
+/// The result of signing in.
+/// Holds the token and the signed-in user's data.
 /// </summary>
 public sealed record LoginResult(
     string Token,
