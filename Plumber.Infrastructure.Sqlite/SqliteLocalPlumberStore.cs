@@ -19,7 +19,7 @@ public sealed class SqliteLocalPlumberStore : ILocalPlumberStore
 {
     private readonly string connectionString;
 
-    private string databasePath;
+    private readonly string databasePath;
 
     /// <summary>
     /// The constructor only builds the connection string and touches no files; Initialize must run
@@ -186,7 +186,7 @@ public sealed class SqliteLocalPlumberStore : ILocalPlumberStore
         // Units are fully read, and their reader disposed, before the product query opens. Units
         // whose product_id matches no product are ignored. A product without units gets an empty
         // list.
-        var units = LoadAllUnits(connection);
+        var units = LoadUnits(connection);
         using var command = connection.CreateCommand();
         command.CommandText = """
             SELECT id, store_id, sku, name_ru, barcode, base_unit, base_price, currency,
@@ -208,7 +208,7 @@ public sealed class SqliteLocalPlumberStore : ILocalPlumberStore
         using var connection = Open();
         // The unit query is narrowed to the requested product; a missing product returns null even
         // if unit rows exist.
-        var units = LoadAllUnits(connection, productId);
+        var units = LoadUnits(connection, productId);
         using var command = connection.CreateCommand();
         command.CommandText = """
             SELECT id, store_id, sku, name_ru, barcode, base_unit, base_price, currency,
@@ -220,7 +220,7 @@ public sealed class SqliteLocalPlumberStore : ILocalPlumberStore
         return reader.Read() ? ReadProduct(reader, units) : null;
     }
 
-    private static Dictionary<Guid, List<ProductUnit>> LoadAllUnits(SqliteConnection connection, Guid? productId = null)
+    private static Dictionary<Guid, List<ProductUnit>> LoadUnits(SqliteConnection connection, Guid? productId = null)
     {
         using var command = connection.CreateCommand();
         command.CommandText = "SELECT id, product_id, unit, display_name_ru, factor_to_base, is_sellable, price, currency FROM product_units" +
@@ -536,28 +536,28 @@ public sealed class SqliteLocalPlumberStore : ILocalPlumberStore
         saleCommand.Parameters.AddWithValue("$to", SqliteConvert.Ts(toUtc));
 
         var result = new List<SaleTransaction>();
-        using var reader2 = saleCommand.ExecuteReader();
-        while (reader2.Read())
+        using var saleReader = saleCommand.ExecuteReader();
+        while (saleReader.Read())
         {
-            var saleId = Guid.Parse(reader2.GetString(0));
-            var currency = reader2.GetString(9);
+            var saleId = Guid.Parse(saleReader.GetString(0));
+            var currency = saleReader.GetString(9);
             // Discount is rebuilt only when discount_amount is set. Reason and applier id are then
             // read as non-null, which holds when all three columns are written from the same
             // Discount in RecordSale.
-            var discount = reader2.IsDBNull(5)
+            var discount = saleReader.IsDBNull(5)
                 ? null
-                : new Discount(SqliteConvert.ToDec(reader2.GetString(5)), reader2.GetString(6), Guid.Parse(reader2.GetString(7)));
+                : new Discount(SqliteConvert.ToDec(saleReader.GetString(5)), saleReader.GetString(6), Guid.Parse(saleReader.GetString(7)));
             result.Add(new SaleTransaction(
                 saleId,
-                Guid.Parse(reader2.GetString(1)),
-                Guid.Parse(reader2.GetString(2)),
-                Guid.Parse(reader2.GetString(3)),
-                SqliteConvert.ToTs(reader2.GetString(4)),
+                Guid.Parse(saleReader.GetString(1)),
+                Guid.Parse(saleReader.GetString(2)),
+                Guid.Parse(saleReader.GetString(3)),
+                SqliteConvert.ToTs(saleReader.GetString(4)),
                 linesBySale.TryGetValue(saleId, out var lines) ? lines : new List<SaleLine>(),
                 discount,
-                new Money(SqliteConvert.ToDec(reader2.GetString(8)), currency))
+                new Money(SqliteConvert.ToDec(saleReader.GetString(8)), currency))
             {
-                CustomerId = reader2.IsDBNull(10) ? null : Guid.Parse(reader2.GetString(10)),
+                CustomerId = saleReader.IsDBNull(10) ? null : Guid.Parse(saleReader.GetString(10)),
             });
         }
 
