@@ -174,7 +174,7 @@ public sealed partial class MainWindow : Window
                 collectBox.Children.Add(Ui.H2("Собираем данные"));
                 collectBox.Children.Add(
                     Ui.Muted(
-                        $"День {DataCollectionPolicy.DayN(observedDays)} из {7}. " +
+                        $"День {DataCollectionPolicy.CollectionDay(observedDays)} из {7}. " +
                         "ИИ-советник начнёт давать рекомендации, когда накопится неделя продаж — пока просто работайте как обычно."));
                 stack.Children.Add(Ui.Card(collectBox, 20));
                 return stack;

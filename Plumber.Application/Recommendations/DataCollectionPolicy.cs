@@ -15,5 +15,5 @@ public static class DataCollectionPolicy
     public static bool IsCollecting(int observedDays) => observedDays < CollectionDays;
 
     /// <summary>The day of the collection period, from 1 to 7.</summary>
-    public static int DayN(int observedDays) => Math.Clamp(observedDays + 1, 1, CollectionDays);
+    public static int CollectionDay(int observedDays) => Math.Clamp(observedDays + 1, 1, CollectionDays);
 }

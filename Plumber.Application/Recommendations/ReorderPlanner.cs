@@ -42,25 +42,24 @@ public static class ReorderPlanner
         double safety = Math.Max(safetyFromFactor, safetyFromStd);
 
         double leadTimeDemand = velocity * leadTime;
-        double nominalRequirement = leadTimeDemand + safety; // B
+        double nominalRequirement = leadTimeDemand + safety;
 
         // Сезонная коррекция: множитель будущего окна покрытия относительно текущего месяца.
         double seasonalAdjustment = SeasonalAdjustment(input.Forecast.SeasonalMonthlyFactors, asOf, leadTime, policy.CoverHorizonDays);
 
-        double seasonalDemand = velocity * leadTime;
-        double coverDemand = velocity * policy.CoverHorizonDays * seasonalAdjustment; // R, сезонный спрос
+        double coverDemand = velocity * policy.CoverHorizonDays * seasonalAdjustment; // сезонный спрос
         // Lead-time demand, safety stock and the seasonal cover window, minus stock and stock on
         // order, never below zero. Example: v 4, L 3, H 14, no deviation, adjustment 1, stock 30
         // gives 12 + 2.4 + 56 − 30 = 40.4.
-        double demand = Math.Max(0, seasonalDemand + safety + coverDemand - stock - onOrder);   // A
+        double demand = Math.Max(0, leadTimeDemand + safety + coverDemand - stock - onOrder);
 
         // Срок годности как ограничение сверху: не заказываем больше, чем velocity × срок годности
         // за вычетом остатка и заказанного.
-        double velocityDemand = velocity * policy.DefaultShelfLifeDays;
+        double shelfLifeDemand = velocity * policy.DefaultShelfLifeDays;
         // Shelf-life ceiling. Example: shelf life 10 days gives 40 − 30 = 10, so 40.4 is cut to 10
         // and ExpiryCapped is set.
-        double unconstrained = Math.Max(0, velocityDemand - stock - onOrder);
-        double capped = Math.Min(demand, unconstrained);
+        double shelfLifeCeiling = Math.Max(0, shelfLifeDemand - stock - onOrder);
+        double capped = Math.Min(demand, shelfLifeCeiling);
         // Eps keeps floating-point noise from raising the flag when the ceiling was not reached.
         bool expiryCapped = capped + Eps < demand;
 

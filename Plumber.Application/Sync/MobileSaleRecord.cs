@@ -1,6 +1,6 @@
 namespace Plumber.Application.Sync;
 
-/// <summary>Venda recebida do PDV Mobile.</summary>
+/// <summary>A sale received from the mobile POS.</summary>
 public sealed record MobileSaleRecord(
     Guid SaleId,
     Guid StoreId,

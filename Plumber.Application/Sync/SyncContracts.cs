@@ -2,7 +2,7 @@ using Plumber.Domain.Sync;
 
 namespace Plumber.Application.Sync;
 
-/// <summary>DTO do domínio SyncOutboxEvent para transferência pela API e tipos para push.</summary>
+/// <summary>The domain SyncOutboxEvent as it crosses the API, and the push types.</summary>
 public sealed record SyncEventDto(
     Guid Id,
     Guid StoreId,

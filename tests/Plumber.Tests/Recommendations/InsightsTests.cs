@@ -67,10 +67,10 @@ public class InsightsTests
         var now = DateTimeOffset.UtcNow;
         Assert.Equal(0, DataCollectionPolicy.ObservedDays(null, now));
         Assert.True(DataCollectionPolicy.IsCollecting(0));
-        Assert.Equal(1, DataCollectionPolicy.DayN(0));
+        Assert.Equal(1, DataCollectionPolicy.CollectionDay(0));
         var three = DataCollectionPolicy.ObservedDays(now.AddDays(-3.5), now);
         Assert.Equal(3, three);
-        Assert.Equal(4, DataCollectionPolicy.DayN(three));
+        Assert.Equal(4, DataCollectionPolicy.CollectionDay(three));
         Assert.False(DataCollectionPolicy.IsCollecting(DataCollectionPolicy.ObservedDays(now.AddDays(-7), now)));
     }
 
