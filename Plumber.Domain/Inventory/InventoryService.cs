@@ -1,6 +1,3 @@
-using Plumber.Domain.Sales;
-using System.Linq;
-
 namespace Plumber.Domain.Inventory;
 
 public sealed class InventoryService
@@ -37,8 +34,8 @@ public sealed class InventoryService
                 {
                     // Counts every lot of this product, expired ones included. If that total
                     // covers the request, only the expiry block stands in the way.
-                    var expiredBackStock = lots.Where(x => x.ProductId == product.Id).Sum(x => x.QuantityBase);
-                    if (expiredBackStock >= baseToDeduct) throw new ExpiredInventoryException("Товар просрочен — продажа заблокирована: " + product.NameRu + ".");
+                    var stockWithExpired = lots.Where(x => x.ProductId == product.Id).Sum(x => x.QuantityBase);
+                    if (stockWithExpired >= baseToDeduct) throw new ExpiredInventoryException("Товар просрочен — продажа заблокирована: " + product.NameRu + ".");
                 }
                 throw new InsufficientInventoryException($"Insufficient inventory for {product.NameRu}. Required {baseToDeduct}, available {available}.");
             }

@@ -1,6 +1,3 @@
-using System;
-using Plumber.Domain.Sales;
-
 namespace Plumber.Domain.Reports;
 
 /// <summary>
