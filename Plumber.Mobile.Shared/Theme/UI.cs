@@ -12,10 +12,9 @@ namespace Plumber.Mobile.Shared.Theme
     public static class UI
     {
         /// <summary>
-        /// The default padding of 16 matches ThemePalette.Pad but is a separate literal, so
-        /// changing Pad does not change it.
+        /// The default padding is ThemePalette.Pad.
         /// </summary>
-        public static Border Card(View content, double padding = 16)
+        public static Border Card(View content, double padding = ThemePalette.Pad)
         {
             return new Border
             {
