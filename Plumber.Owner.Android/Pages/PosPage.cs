@@ -178,9 +178,7 @@ public sealed class PosPage : ContentPage
 
             var card = UI.Card(grid, 14);
             var tap = new TapGestureRecognizer();
-            // The loop variable is captured into its own local for the tap handler.
-            var itemCopy = item;
-            tap.Tapped += async (_, _) => await AddToCartAsync(itemCopy);
+            tap.Tapped += async (_, _) => await AddToCartAsync(item);
             card.GestureRecognizers.Add(tap);
             productList.Add(card);
         }
@@ -215,12 +213,11 @@ public sealed class PosPage : ContentPage
             grid.Add(new Label { Text = $"{line.NameRu} × {line.Quantity:0.#}", FontSize = 14, TextColor = T.TextPrimary, LineBreakMode = LineBreakMode.TailTruncation }, 0, 0);
             grid.Add(new Label { Text = $"{line.Quantity * line.UnitPrice:0.00}", FontSize = 14, FontAttributes = FontAttributes.Bold, TextColor = T.TextPrimary }, 1, 0);
             var remove = new Label { Text = "✕", TextColor = T.Danger, FontSize = 16, Padding = new Thickness(8, 0) };
-            var lineCopy = line;
-            var rtap = new TapGestureRecognizer();
-            // Lines are removed by reference through the captured copy, not by product, so only
-            // the tapped line goes even when the same product appears twice.
-            rtap.Tapped += (_, _) => { cart.Remove(lineCopy); RenderCart(); };
-            remove.GestureRecognizers.Add(rtap);
+            var removeTap = new TapGestureRecognizer();
+            // Lines are removed one at a time, not by product, so only one line goes even when the
+            // same product appears twice.
+            removeTap.Tapped += (_, _) => { cart.Remove(line); RenderCart(); };
+            remove.GestureRecognizers.Add(removeTap);
             grid.Add(remove, 2, 0);
 
             cartList.Add(grid);

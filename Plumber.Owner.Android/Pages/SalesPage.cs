@@ -51,27 +51,27 @@ public sealed class SalesPage : ContentPage
             return;
         }
 
-        foreach (var s in sales)
+        foreach (var sale in sales)
         {
             var grid = new Grid { ColumnSpacing = 12 };
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Star });
             grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
-            grid.Add(UI.IconChip("\uEF6E", T.Accent, T.ChipBlueBg), 0, 0);
+            grid.Add(UI.IconChip(T.Icons.ReceiptLong, T.Accent, T.ChipBlueBg), 0, 0);
             var mid = new VerticalStackLayout { Spacing = 2, VerticalOptions = LayoutOptions.Center };
             mid.Add(new Label
             {
-                Text = s.CompletedAtUtc.ToLocalTime().ToString("dd.MM HH:mm"),
+                Text = sale.CompletedAtUtc.ToLocalTime().ToString("dd.MM HH:mm"),
                 FontAttributes = FontAttributes.Bold,
                 FontSize = 15,
                 TextColor = T.TextPrimary
             });
-            mid.Add(UI.Muted($"{s.LineCount} поз.", 12));
+            mid.Add(UI.Muted($"{sale.LineCount} поз.", 12));
             grid.Add(mid, 1, 0);
             grid.Add(new Label
             {
-                Text = $"{s.Total:0.00} {s.Currency}",
+                Text = $"{sale.Total:0.00} {sale.Currency}",
                 FontAttributes = FontAttributes.Bold,
                 FontSize = 16,
                 TextColor = T.Accent,
