@@ -1,208 +1,420 @@
-using System;
-using System.Collections.Generic;
-using System.Linq;
+using System.Net.Http.Json;
+using System.Text.Json;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
+using Plumber.Application.Security;
 using Plumber.Domain;
 using Plumber.Domain.Inventory;
-using Plumber.Domain.Finance;
 using Plumber.Domain.Sales;
 using Plumber.Domain.Security;
+using Plumber.Infrastructure.Http;
 using Plumber.Infrastructure.Sqlite;
-using Plumber.Application.Recommendations;
+using Windows.System;
 
 namespace Plumber.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
-    private InsightsInputs BuildInsightsInputs(DateOnly asOf, DateTimeOffset nowUtc,
-        IReadOnlyList<Product> products, IReadOnlyList<InventoryLot> lots,
-        IReadOnlyList<SaleTransaction> history, IReadOnlyList<SaleTransaction> window)
-    {
-        var lotsByProduct = lots.GroupBy(l => l.ProductId)
-            .ToDictionary(g => g.Key, g => g.ToList());
-        // Last sale is taken from the full history, not the 30-day window, so days-since-sale can
-        // exceed the window. Only stock sales count.
-        var lastSaleByProduct = history
-            .SelectMany(s => s.Lines.Where(l => l.Kind == SaleLineKind.Sale)
-                .Select(l => (l.ProductId, s.CompletedAtUtc)))
-            .GroupBy(x => x.ProductId)
-            .ToDictionary(g => g.Key, g => g.Max(x => x.CompletedAtUtc));
+    private static readonly JsonSerializerOptions WebJson = new(JsonSerializerDefaults.Web);
 
-        var aggregates = new List<ProductAggregate>();
-        var dead = new List<DeadStockItem>();
-        var stockouts = new List<StockoutItem>();
-        foreach (var product in products)
+    public string ApiBaseUrl { get; }
+    private readonly UnitConversionService units = new();
+    private readonly List<SaleLine> cart = [];
+
+    public MainWindow()
+    {
+        InitializeComponent();
+        Title = "PLUMBER";
+        inventory = new InventoryService(units);
+        sales = new SaleService(units);
+        settings = SettingsStore.Load();
+        // The environment variable wins over the stored setting, and the built-in URL is used only
+        // when neither is set.
+        ApiBaseUrl = Environment.GetEnvironmentVariable("PLUMBER_API_URL") ?? settings.ApiUrl ?? "https://api.example/plumber-api";
+        api = new PlumberApiClient(new HttpClient { Timeout = TimeSpan.FromSeconds(10) }, ApiBaseUrl);
+        store = new SqliteLocalPlumberStore(Path.Combine(SettingsStore.DataDirectory, "plumber-local.db"));
+        // The store must be initialized before seeding, because seeding reads and writes the user
+        // table.
+        store.Initialize();
+        SeedFirstRunAdmin();
+        Root.Background = Ui.Brush(Ui.PageBg);
+        BuildAuthHost();
+
+        TryStartUiTour();
+    }
+
+    private void SeedFirstRunAdmin()
+    {
+        // The seed runs only when the store holds no users at all. It creates an active Admin with
+        // login "admin" and password "admin123".
+        if (store.ListUsers().Count > 0)
         {
-            var productLines = window
-                .SelectMany(s => s.Lines.Where(l => l.ProductId == product.Id && l.Kind == SaleLineKind.Sale))
-                .ToList();
-            var unitsSold = productLines.Sum(l => (double)l.QuantityBase);
-            var revenue = productLines.Sum(l => (double)l.LineTotal.Amount);
-            var unitCost = UnitCostFor(product.Id);
-            var onHand = lotsByProduct.TryGetValue(product.Id, out var productLots)
-                ? productLots.Sum(l => (double)l.QuantityBase)
-                : 0.0;
-            // int.MaxValue marks a product that was never sold. The aggregate stores it as 9999,
-            // and the dead-stock and stockout checks skip it.
-            var daysSince = lastSaleByProduct.TryGetValue(product.Id, out var last)
-                ? (int)(nowUtc - last).TotalDays
-                : int.MaxValue;
-            // COGS uses the product's current unit cost times units sold in the window.
-            aggregates.Add(new ProductAggregate(product.Id, product.NameRu, revenue, unitsSold * unitCost,
-                unitsSold, onHand, onHand * unitCost, daysSince == int.MaxValue ? 9999 : daysSince,
-                product.Category, MaterialName(product.Material)));
-            // Dead stock means units still on hand and no stock sale for 60 or more days.
-            if (onHand > 0 && daysSince != int.MaxValue && daysSince >= 60)
-                dead.Add(new DeadStockItem(product.Id, product.NameRu, onHand, onHand * unitCost, daysSince));
-            // A stockout needs no stock left and at least one stock sale inside the window.
-            if (onHand <= 0 && unitsSold > 0 && daysSince != int.MaxValue)
+            return;
+        }
+
+        store.UpsertUser(new UserAccount(
+            Guid.NewGuid(),
+            settings.StoreId,
+            "admin",
+            "Администратор",
+            UserRole.Administrator,
+            true,
+            PasswordHasher.Hash("admin123")));
+    }
+
+    private void ShowLogin()
+    {
+        Root.Children.Clear();
+        var panel = new StackPanel { Spacing = 12, Width = 360 };
+        var badge = Ui.BrandBadge(56);
+        badge.HorizontalAlignment = HorizontalAlignment.Center;
+        panel.Children.Add(badge);
+        panel.Children.Add(new TextBlock { Text = "PLUMBER", FontSize = 34, FontWeight = Microsoft.UI.Text.FontWeights.Bold, Foreground = Ui.Brush(Ui.Accent), HorizontalAlignment = HorizontalAlignment.Center });
+        var tagline = Ui.Muted("Магазин сантехники — касса и склад", 13);
+        tagline.HorizontalAlignment = HorizontalAlignment.Center;
+        panel.Children.Add(tagline);
+        var userBox = new TextBox { PlaceholderText = "Логин", CornerRadius = new CornerRadius(10) };
+        var passBox = new PasswordBox { PlaceholderText = "Пароль", CornerRadius = new CornerRadius(10) };
+        var error = new TextBlock { Foreground = Ui.Brush(Ui.Danger), Visibility = Visibility.Collapsed, TextWrapping = TextWrapping.Wrap };
+        panel.Children.Add(userBox);
+        panel.Children.Add(passBox);
+        panel.Children.Add(error);
+        var login = Ui.PrimaryButton("Войти", (_, _) => Attempt());
+        panel.Children.Add(login);
+        passBox.KeyDown += (_, e) =>
+        {
+            if (e.Key == VirtualKey.Enter)
             {
-                // Average daily sales over the window, for example 45 units over 30 days gives 1.5
-                // per day.
-                var velocityPerDay = unitsSold / RecoInsightsWindowDays;
-                stockouts.Add(new StockoutItem(product.Id, product.NameRu, velocityPerDay,
-                    Math.Min(daysSince, RecoOverdueDebtDays), (double)product.BasePrice.Amount));
+                Attempt();
+            }
+        };
+        var footer = Ui.Muted("Часть экосистемы MELVIVIK BUSINESS", 11);
+        footer.HorizontalAlignment = HorizontalAlignment.Center;
+        panel.Children.Add(footer);
+
+        var card = Ui.Card(panel, 32);
+        card.HorizontalAlignment = HorizontalAlignment.Center;
+        card.VerticalAlignment = VerticalAlignment.Center;
+        Root.Children.Add(card);
+        void Attempt()
+        {
+            // The login is trimmed but the password is used exactly as typed. A missing user and a
+            // wrong password show the same message.
+            if (store.GetUserByUserName(userBox.Text.Trim()) is { } user && PasswordHasher.Verify(passBox.Password, user.PasswordHash))
+            {
+                currentUser = user;
+                // A session is saved only after the password hash verifies.
+                store.SaveSession(session = new CashierSession(Guid.NewGuid(), settings.StoreId, user.Id, DateTimeOffset.UtcNow, null, Money.Somoni(0)));
+                BuildShell();
+                return;
+            }
+
+            error.Text = "Неверный логин или пароль";
+            error.Visibility = Visibility.Visible;
+        }
+    }
+
+    private void BuildShell()
+    {
+        Root.Children.Clear();
+        shell = new NavigationView
+        {
+            IsSettingsVisible = false,
+            IsBackButtonVisible = NavigationViewBackButtonVisible.Collapsed,
+            PaneDisplayMode = NavigationViewPaneDisplayMode.Left,
+            OpenPaneLength = 220,
+            Background = Ui.Brush(Ui.PageBg),
+        };
+        // Each page is added only if the role holds its permission. Stock shares ManageInventory
+        // with products, and settings requires ManageUsers.
+        AddItem("pos", "Касса", "\uE7BF", Permission.RunPos);
+        AddItem("products", "Товары", "\uE8F1", Permission.ManageInventory);
+        AddItem("stock", "Склад", "\uE7B8", Permission.ManageInventory);
+        AddItem("sales", "Продажи", "\uE9D9", Permission.ViewReports);
+        AddItem("recommendations", "Рекомендации", "\uE945", Permission.ViewAnalytics);
+        AddItem("settings", "Настройки", "\uE713", Permission.ManageUsers);
+        // The updates page uses the same ManageUsers check as settings, but its item is built here
+        // instead of through AddItem.
+        if (currentUser is not null && RolePolicy.Can(currentUser.Role, Permission.ManageUsers))
+        {
+            updatesNavItem = new Microsoft.UI.Xaml.Controls.NavigationViewItem { Content = "Обновления", Tag = "updates", Icon = new FontIcon { Glyph = "\uE777" } };
+            shell.MenuItems.Add(updatesNavItem);
+        }
+        var heading = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Margin = new Thickness(14, 14, 12, 4) };
+        heading.Children.Add(Ui.BrandBadge(28));
+        heading.Children.Add(new TextBlock { Text = "PLUMBER", FontWeight = Microsoft.UI.Text.FontWeights.Bold, FontSize = 18, Foreground = Ui.Brush(Ui.Accent), VerticalAlignment = VerticalAlignment.Center });
+        shell.PaneHeader = heading;
+        var profile = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
+        profile.Children.Add(Ui.LetterAvatar(currentUser?.DisplayName ?? "?"));
+        var profileText = new StackPanel();
+        profileText.Children.Add(Ui.Body(currentUser?.DisplayName ?? "", true));
+        profileText.Children.Add(Ui.Muted(RoleName(currentUser?.Role), 11));
+        profile.Children.Add(profileText);
+        var footerText = new StackPanel { Spacing = 8, Margin = new Thickness(14, 8, 14, 14) };
+        footerText.Children.Add(profile);
+        footerText.Children.Add(Ui.Muted("Часть экосистемы MELVIVIK BUSINESS", 11));
+        shell.PaneFooter = footerText;
+        shellContent = new Grid { Padding = new Thickness(24) };
+        infoBar = new InfoBar { IsOpen = false, Margin = new Thickness(0, 0, 0, 12) };
+        var container = new Grid();
+        container.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        container.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+        Grid.SetRow(infoBar, 0);
+        Grid.SetRow(shellContent, 1);
+        container.Children.Add(infoBar);
+        container.Children.Add(shellContent);
+        shell.Content = container;
+        // Item tags must match the cases in Navigate. An unknown tag shows a placeholder heading.
+        shell.SelectionChanged += (_, e) => { if (e.SelectedItem is NavigationViewItem item) { Navigate((string)item.Tag); } };
+
+        // Ctrl+L starts a sync. Handled is set before the await so the key press is not passed on.
+        var clearAccel = new KeyboardAccelerator { Key = VirtualKey.L, Modifiers = VirtualKeyModifiers.Control };
+        clearAccel.Invoked += async (_, e) =>
+        {
+            e.Handled = true;
+            await SyncNowAsync();
+        };
+        shell.KeyboardAccelerators.Add(clearAccel);
+        Root.Children.Add(shell);
+        // Selecting the first item raises SelectionChanged, which opens the first permitted page.
+        // A role with no permitted pages gets an empty content area.
+        if (shell.MenuItems.Count > 0)
+        {
+            shell.SelectedItem = shell.MenuItems[0];
+        }
+
+        void AddItem(string tag, string title, string glyph, Permission permission)
+        {
+            if (currentUser is null || !RolePolicy.Can(currentUser.Role, permission))
+            {
+                return;
+            }
+
+            shell.MenuItems.Add(new Microsoft.UI.Xaml.Controls.NavigationViewItem { Content = title, Tag = tag, Icon = new FontIcon { Glyph = glyph } });
+        }
+    }
+
+    private void Navigate(string tag)
+    {
+        // Navigation before the shell is built is ignored.
+        if (shellContent is null)
+        {
+            return;
+        }
+
+        shellContent.Children.Clear();
+        UIElement view = tag switch
+        {
+            "pos" => BuildPosView(),
+            "products" => BuildProductsView(),
+            "stock" => BuildStockView(),
+            "sales" => BuildSalesView(),
+            "recommendations" => BuildRecommendationsView(),
+            "updates" => BuildUpdatesView(),
+            "settings" => BuildSettingsView(),
+            _ => Ui.H1("..."),
+        };
+        shellContent.Children.Add(view);
+    }
+
+    /// <summary>
+    /// A null role, or one not listed, yields an empty label.
+    /// </summary>
+    private static string RoleName(UserRole? role) => role switch
+    {
+        UserRole.Administrator => "Администратор",
+        UserRole.Owner => "Владелец",
+        UserRole.Cashier => "Кассир",
+        UserRole.Manager => "Менеджер",
+        UserRole.Warehouse => "Склад",
+        _ => string.Empty,
+    };
+
+    private void ShowInfo(string message, bool isError = false)
+    {
+        // Messages sent before the shell exists are dropped.
+        if (infoBar is null)
+        {
+            return;
+        }
+
+        infoBar.Severity = isError ? InfoBarSeverity.Error : InfoBarSeverity.Success;
+        infoBar.Message = message;
+        infoBar.IsOpen = true;
+    }
+
+    /// <summary>
+    /// WinUI 3 needs XamlRoot set before a ContentDialog can be shown. The ScrollViewer limits
+    /// content to 560 pixels in height.
+    /// </summary>
+    private ContentDialog Dialog(string title, UIElement content, string primary, string close = "Отмена") => new()
+    {
+        Title = title,
+        Content = new ScrollViewer { Content = content, MaxHeight = 560 },
+        PrimaryButtonText = primary,
+        CloseButtonText = close,
+        DefaultButton = ContentDialogButton.Primary,
+        XamlRoot = Root.XamlRoot,
+    };
+
+    private StackPanel BuildUpdateHero()
+    {
+        var updater = SelfUpdater;
+        var root = new StackPanel { Spacing = 12 };
+        var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 12 };
+        var badge = Ui.BrandBadge(44);
+        badge.VerticalAlignment = VerticalAlignment.Center;
+        row.Children.Add(badge);
+        var text = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
+        text.Children.Add(new TextBlock { Text = $"PLUMBER {PlumberSelfUpdater.CurrentVersion()}", FontWeight = Microsoft.UI.Text.FontWeights.Bold, FontSize = 20, Foreground = Ui.Brush(Ui.TextPrimary) });
+        text.Children.Add(Ui.Muted("Канал обновлений: plumber-win · Windows x64", 12));
+        row.Children.Add(text);
+        root.Children.Add(row);
+
+        var status = Ui.Muted($"Установлена версия {PlumberSelfUpdater.CurrentVersion()}", 13);
+        root.Children.Add(status);
+
+        var progress = new ProgressBar { IsIndeterminate = false, Visibility = Visibility.Collapsed };
+        root.Children.Add(progress);
+
+        PlumberSelfUpdater.ReleaseInfo? found = null;
+        // The button is declared before it is assigned so the click handler can capture it and
+        // later change its own label and enabled state.
+        Button? button = null;
+        // Each click does one of two things. If an update is already staged, it installs it and
+        // exits. Otherwise, if nothing has been found yet, it checks, compares versions, then
+        // downloads and stages.
+        button = Ui.PrimaryButton("Проверить обновления", async (_, _) =>
+        {
+            button!.IsEnabled = false;
+            progress.Visibility = Visibility.Visible;
+            progress.IsIndeterminate = true;
+            try
+            {
+                // Checking for a staged update first means a click after staging installs it
+                // instead of downloading it again.
+                if (updater.HasStagedUpdate)
+                {
+                    updater.InstallStagedAndExit();
+                    return;
+                }
+
+                if (found is null)
+                {
+                    status.Text = "Проверяем обновления...";
+                    var info = await updater.GetLatestAsync();
+                    if (info is null)
+                    {
+                        status.Text = "Не удалось связаться с сервером обновлений.";
+                        return;
+                    }
+
+                    if (!PlumberSelfUpdater.IsNewer(info.Version, PlumberSelfUpdater.CurrentVersion()))
+                    {
+                        status.Text = $"У вас последняя версия ({PlumberSelfUpdater.CurrentVersion()}).";
+                        return;
+                    }
+
+                    // found is set only once the release is known to be newer. It is reset to null
+                    // whenever staging or the network fails, so the next click starts a fresh
+                    // check.
+                    found = info;
+                    // The progress callback keeps rewriting the status text during the download.
+                    // The returned outcome then replaces the last progress message.
+                    var outcome = await updater.DownloadAndStageAsync(info, message => status.Text = message);
+                    status.Text = outcome;
+                    if (updater.HasStagedUpdate)
+                    {
+                        // Upgrade the same button into "install & restart" once staged.
+                        ((TextBlock)button.Content).Text = "Установить и перезапустить";
+                    }
+                    else
+                    {
+                        found = null;
+                    }
+                }
+            }
+            catch (Exception ex) when (ex is HttpRequestException or IOException or TaskCanceledException)
+            {
+                status.Text = "Обновление не удалось: проверьте соединение и попробуйте ещё раз.";
+                found = null;
+            }
+            finally
+            {
+                // This runs after every early return too, so the progress bar never stays visible
+                // and the button never stays disabled.
+                progress.IsIndeterminate = false;
+                progress.Visibility = Visibility.Collapsed;
+                if (button is not null)
+                {
+                    button.IsEnabled = true;
+                }
+            }
+        });
+        // When the page is rebuilt while an update is staged, the button shows the install label
+        // right away and skips the check step.
+        if (updater.HasStagedUpdate)
+        {
+            ((TextBlock)button.Content).Text = "Установить и перезапустить";
+            status.Text = "Обновление готово к установке.";
+        }
+
+        root.Children.Add(button);
+
+        // Roll-back notification from the last failed update.
+        if (File.Exists(PlumberSelfUpdater.UpdateFailedMarkerPath))
+        {
+            status.Text = "Обновление не удалось — работает прежняя версия.";
+            try
+            {
+                // The marker is deleted so the notice appears once. If deletion fails with an
+                // IOException the marker stays, and the notice appears again next time the page is
+                // built.
+                File.Delete(PlumberSelfUpdater.UpdateFailedMarkerPath);
+            }
+            catch (IOException)
+            {
             }
         }
 
-        // Lots already expired are excluded. Both ends of the 7-day range are inclusive, so a lot
-        // expiring today shows 0 days left.
-        var nearExpiry = lots
-            .Where(l => l.ExpirationDate is { } exp && exp >= asOf && exp <= asOf.AddDays(7) && l.QuantityBase > 0)
-            .Select(l => new NearExpiryItem(l.ProductId, ProductName(l.ProductId), (double)l.QuantityBase,
-                (double)l.QuantityBase * UnitCostFor(l.ProductId), l.ExpirationDate!.Value.DayNumber - asOf.DayNumber))
-            .ToList();
-
-        var users = store.ListUsers().ToDictionary(u => u.Id, u => u.DisplayName);
-        // A cashier missing from the user list is shown by their id.
-        var cashierBaskets = window.GroupBy(s => s.CashierId)
-            .Select(g => new CashierBasket(g.Key, g.Count(), g.Sum(s => (double)s.Total.Amount),
-                users.TryGetValue(g.Key, out var n) ? n : g.Key.ToString()))
-            .ToList();
-
-        // The key is the local-time DayOfWeek as an int, with Sunday as 0.
-        var rainy = window.GroupBy(s => (int)s.CompletedAtUtc.ToLocalTime().DayOfWeek)
-            .Select(g => new WeekdayRevenue(g.Key, g.Sum(s => (double)s.Total.Amount), g.Count()))
-            .ToList();
-
-        // Products with no category, and lines whose product is not in the list, fall into
-        // "Прочее".
-        var categoriesByProduct = products.ToDictionary(p => p.Id, p => p.Category ?? "Прочее");
-        // All line kinds count toward a receipt's categories, not only stock sales. Each category
-        // appears once per receipt.
-        var receiptCategories = window.Select(s => new ReceiptCategories(
-                s.Id, s.Lines.Select(l => categoriesByProduct.TryGetValue(l.ProductId, out var c) ? c : "Прочее").Distinct().ToList(),
-                (double)s.Total.Amount))
-            .ToList();
-        // Each receipt's total is split evenly across its distinct categories, so 300 TJS over 3
-        // categories credits 100 to each. A receipt with no lines adds nothing.
-        var categoryRevenue = receiptCategories
-            .SelectMany(r => r.Categories.Select(c => (c, r.Total / Math.Max(1, r.Categories.Count))))
-            .GroupBy(x => x.c)
-            .Select(g => new CategoryRevenue(g.Key, g.Sum(x => x.Item2)))
-            .ToList();
-
-        var debts = store.ListCustomerDebts(openOnly: true);
-        // A debt is overdue once it is RecoOverdueDebtDays old. A creation time in the future is
-        // clamped to 0 days.
-        var overdue = debts.Where(d => d.CreatedAtUtc <= nowUtc.AddDays(-RecoOverdueDebtDays))
-            .Select(d => new OverdueDebt(d.DebtorName, (double)d.RemainingAmount.Amount,
-                Math.Max(0, (int)(nowUtc - d.CreatedAtUtc).TotalDays)))
-            .ToList();
-
-        // The debt total covers every open debt, not just the overdue ones.
-        return new InsightsInputs(
-            asOf, RecoInsightsWindowDays,
-            window.Sum(s => (double)s.Total.Amount),
-            aggregates.Sum(a => a.Cogs),
-            aggregates,
-            nearExpiry,
-            dead,
-            cashierBaskets,
-            Array.Empty<SupplierPriceDelta>(),
-            rainy,
-            debts.Sum(d => (double)d.RemainingAmount.Amount),
-            overdue,
-            "TJS",
-            stockouts,
-            categoryRevenue,
-            receiptCategories);
+        return root;
     }
 
-    // ---------------- Рекомендации: сводка и виджет совета ----------------
-
-    private static Border BuildRecoSummaryCard(RecommendationSummaryResult summary)
+    private static StackPanel BuildUpdateHowItWorks()
     {
-        var panel = new StackPanel { Spacing = 8 };
-        panel.Children.Add(Ui.H2("Главное сейчас"));
-        panel.Children.Add(Ui.Muted(
-            $"К заказу: {summary.TotalItemsToReorder} поз. на {summary.TotalOrderCost:0} TJS · потенциал советов: {summary.TotalOpportunityTjs:0} TJS",
-            13));
-        // Only the top three actions are shown.
-        foreach (var action in summary.TopActions.Take(3))
+        var root = new StackPanel { Spacing = 8 };
+        root.Children.Add(Ui.H2("Как работают обновления"));
+        var lines = new[]
         {
-            var row = new StackPanel { Spacing = 2 };
-            var title = Ui.Body(action.Title, true);
-            title.Foreground = Ui.Brush(action.Priority switch
+            "Авто-проверка обновлений при запуске приложения.",
+            "Новая версия скачивается в фоне и не мешает работе.",
+            "Каждый пакет проверяется цифровой подписью MELVIVIK — неподписанные обновления отклоняются.",
+            "Установка проходит атомарно; при сбое приложение откатывается на прежнюю версию.",
+        };
+        foreach (var line in lines)
+        {
+            var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+            row.Children.Add(new FontIcon
             {
-                ReorderPriority.Critical => Ui.Danger,
-                ReorderPriority.High => Ui.Accent,
-                _ => Ui.TextPrimary,
+                Glyph = "\uE73E",
+                FontSize = 12,
+                Foreground = Ui.Brush(Ui.Accent),
+                VerticalAlignment = VerticalAlignment.Top,
+                Margin = new Thickness(0, 3, 0, 0),
             });
-            row.Children.Add(title);
-            row.Children.Add(Ui.Muted(action.Detail, 12));
-            panel.Children.Add(row);
+            row.Children.Add(new TextBlock
+            {
+                Text = line,
+                FontSize = 13,
+                Foreground = Ui.Brush(Ui.TextMuted),
+                TextWrapping = TextWrapping.Wrap,
+                MaxWidth = 540,
+            });
+            root.Children.Add(row);
         }
-        if (summary.TopActions.Count == 0)
-            panel.Children.Add(Ui.Muted("Все показатели в норме.", 13));
-        return Ui.Card(panel, 20);
-    }
 
-    private static Border BuildReorderRow(ReorderSuggestion s)
-    {
-        var row = new Microsoft.UI.Xaml.Controls.Grid { ColumnSpacing = 10 };
-        row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-        row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-
-        var left = new StackPanel();
-        var name = Ui.Body(s.Name, true);
-        if (s.Priority == ReorderPriority.Critical) name.Foreground = Ui.Brush(Ui.Danger);
-        left.Children.Add(name);
-        left.Children.Add(Ui.Muted(string.Join(" · ", s.ReasonText), 12));
-        Microsoft.UI.Xaml.Controls.Grid.SetColumn(left, 0);
-        row.Children.Add(left);
-
-        var right = new StackPanel { HorizontalAlignment = HorizontalAlignment.Right };
-        // A dash replaces a zero suggested quantity, and the cost is left blank when it is zero.
-        right.Children.Add(Ui.Body(s.SuggestedQtyBase > 0 ? $"+{s.SuggestedQtyBase:0.#}" : "—", true));
-        right.Children.Add(Ui.Muted(s.EstimatedCost > 0 ? $"{s.EstimatedCost:0} TJS" : string.Empty, 11));
-        Microsoft.UI.Xaml.Controls.Grid.SetColumn(right, 1);
-        row.Children.Add(right);
-
-        return Ui.Card(row, 14);
-    }
-
-    private static Border BuildInsightCard(InsightRecommendation insight)
-    {
-        var panel = new StackPanel { Spacing = 4 };
-        var title = Ui.Body(insight.Title, true);
-        title.Foreground = Ui.Brush(insight.Severity switch
-        {
-            InsightSeverity.Critical => Ui.Danger,
-            InsightSeverity.Warning => Ui.Accent,
-            _ => Ui.TextPrimary,
-        });
-        panel.Children.Add(title);
-        panel.Children.Add(Ui.Muted(insight.Detail, 12));
-        // The impact line appears only for a positive estimate.
-        if (insight.EstimatedImpactTjs > 0)
-        {
-            var impact = Ui.Muted($"≈ {insight.EstimatedImpactTjs:0} TJS", 12);
-            impact.Foreground = Ui.Brush(Ui.Success);
-            panel.Children.Add(impact);
-        }
-        return Ui.Card(panel, 14);
+        return root;
     }
 }
