@@ -141,8 +141,8 @@ public sealed partial class MainWindow : Window
         var extra = (existing?.Units ?? []).Where(u => u.Unit != baseUnit && u.FactorToBase != 1m).ToList();
         // The base unit is always factor 1, sellable and priced at the base price. It reuses its
         // existing Id when that unit was already on the product.
-        var units2 = new List<ProductUnit> { new(existing?.Units.FirstOrDefault(u => u.Unit == baseUnit)?.Id ?? Guid.NewGuid(), productId, baseUnit, UnitName(baseUnit), 1m, true, basePrice) };
-        units2.AddRange(extra);
+        var units = new List<ProductUnit> { new(existing?.Units.FirstOrDefault(u => u.Unit == baseUnit)?.Id ?? Guid.NewGuid(), productId, baseUnit, UnitName(baseUnit), 1m, true, basePrice) };
+        units.AddRange(extra);
         var product = new Product(
             productId,
             settings.StoreId,
@@ -154,7 +154,7 @@ public sealed partial class MainWindow : Window
             manufacturer.Text.Trim(),
             size.Text.Trim(),
             (Material)materialCombo.SelectedIndex,
-            units2)
+            units)
         {
             Rating = string.IsNullOrWhiteSpace(rating.Text) ? null : rating.Text.Trim(),
             Category = string.IsNullOrWhiteSpace(category.Text) ? null : category.Text.Trim(),

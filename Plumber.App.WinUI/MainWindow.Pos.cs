@@ -174,8 +174,7 @@ public sealed partial class MainWindow
             Grid.SetColumn(total, 1);
             row.Children.Add(total);
 
-            SaleLine lineCopy = line;
-            Button remove = Ui.SecondaryButton("x", (_, _) => { cart.Remove(lineCopy); RefreshCart(); });
+            Button remove = Ui.SecondaryButton("x", (_, _) => { cart.Remove(line); RefreshCart(); });
             Grid.SetColumn(remove, 2);
             row.Children.Add(remove);
 

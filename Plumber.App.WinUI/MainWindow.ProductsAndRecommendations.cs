@@ -102,8 +102,7 @@ public sealed partial class MainWindow : Window
             if (currentUser != null && RolePolicy.Can(currentUser.Role, Permission.ManageInventory))
             {
                 // Each row's edit handler holds its own product.
-                var productCopy = product;
-                var edit = Ui.SecondaryButton("Изменить", async (_, _) => await EditProductAsync(productCopy));
+                var edit = Ui.SecondaryButton("Изменить", async (_, _) => await EditProductAsync(product));
                 Grid.SetColumn(edit, 2);
                 row.Children.Add(edit);
             }
@@ -174,7 +173,7 @@ public sealed partial class MainWindow : Window
                 collectBox.Children.Add(Ui.H2("Собираем данные"));
                 collectBox.Children.Add(
                     Ui.Muted(
-                        $"День {DataCollectionPolicy.CollectionDay(observedDays)} из {7}. " +
+                        $"День {DataCollectionPolicy.CollectionDay(observedDays)} из {DataCollectionPolicy.CollectionDays}. " +
                         "ИИ-советник начнёт давать рекомендации, когда накопится неделя продаж — пока просто работайте как обычно."));
                 stack.Children.Add(Ui.Card(collectBox, 20));
                 return stack;

@@ -7,7 +7,7 @@ namespace Plumber.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
-    private async Task Prompt_SettleDebtAsync(Plumber.Domain.Finance.CustomerDebtAccount debt)
+    private async Task PromptSettleDebtAsync(Plumber.Domain.Finance.CustomerDebtAccount debt)
     {
         var container = new StackPanel { Spacing = 10, MinWidth = 320 };
         container.Children.Add(Ui.H2(debt.DebtorName + " · долг " + Ui.Tjs(debt.RemainingAmount.Amount)));
@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
         Navigate("sales");
     }
 
-    private async Task Prompt_IssueLotAsync()
+    private async Task PromptIssueLotAsync()
     {
         var products = store.ListProducts();
         // With an empty catalog the combo would have no item to select, so the dialog is not shown
@@ -122,7 +122,7 @@ public sealed partial class MainWindow : Window
     /// <summary>
     /// Returns null when the dialog is cancelled.
     /// </summary>
-    private async Task<SalePaymentPlan> Prompt_PaymentPlanAsync(decimal totalDue)
+    private async Task<SalePaymentPlan> PromptPaymentPlanAsync(decimal totalDue)
     {
         var container = new StackPanel { Spacing = 10, MinWidth = 380 };
         container.Children.Add(Ui.H2("Итого к оплате: " + Ui.Tjs(totalDue)));
@@ -268,7 +268,7 @@ public sealed partial class MainWindow : Window
         return BuildPlan(out _);
     }
 
-    private async Task<SalePaymentPlan> Prompt_CashPaymentAsync(decimal totalDue)
+    private async Task<SalePaymentPlan> PromptCashPaymentAsync(decimal totalDue)
     {
         var container = new StackPanel { Spacing = 10, MinWidth = 320 };
         container.Children.Add(Ui.H2("К оплате: " + Ui.Tjs(totalDue)));

@@ -107,8 +107,7 @@ public sealed partial class MainWindow : Window
                 Grid.SetColumn(remaining, 1);
                 row.Children.Add(remaining);
 
-                var debtCopy = debt;
-                var settle = Ui.SecondaryButton("Погасить", async (_, _) => await Prompt_SettleDebtAsync(debtCopy));
+                var settle = Ui.SecondaryButton("Погасить", async (_, _) => await PromptSettleDebtAsync(debt));
                 Grid.SetColumn(settle, 2);
                 row.Children.Add(settle);
 

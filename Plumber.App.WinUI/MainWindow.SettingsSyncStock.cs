@@ -26,7 +26,7 @@ namespace Plumber.App.WinUI;
 
 public sealed partial class MainWindow : Window
 {
-    /// <summary>Pre-fills a realistic cart so the tour can show a filled checkout (guide only).</summary>
+    /// <summary>Pre-fills a realistic cart so the tour can show a filled checkout.</summary>
     private void PreloadTourCart()
     {
         // A cart the user has already filled is left alone. SKUs missing from the catalog are
@@ -283,7 +283,7 @@ public sealed partial class MainWindow : Window
         header.Children.Add(title);
         if (currentUser is not null && RolePolicy.Can(currentUser.Role, Permission.ManageInventory))
         {
-            var receiveButton = Ui.PrimaryButton("Приход товара", async (_, _) => await Prompt_IssueLotAsync());
+            var receiveButton = Ui.PrimaryButton("Приход товара", async (_, _) => await PromptIssueLotAsync());
             Grid.SetColumn(receiveButton, 1);
             header.Children.Add(receiveButton);
         }
