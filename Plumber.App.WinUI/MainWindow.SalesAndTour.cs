@@ -248,9 +248,8 @@ public sealed partial class MainWindow : Window
             ("SMES-K", "Смеситель кухонный", "4600000000062", UnitKind.Piece, 320m, "Grohe", "1/2\"", Material.Brass, null, "Смесители", 7m, null),
         };
 
-        foreach (var c in catalog)
+        foreach (var (sku, name, barcode, kind, price, brand, size, material, rating, category, stock, expiry) in catalog)
         {
-            var (sku, name, bc, kind, sale, brand, options, material, rating, cat, stock, exp) = c;
             var productId = Guid.NewGuid();
             // A single base unit: 1 base unit at the product's sale price.
             IReadOnlyList<ProductUnit> units =
@@ -262,15 +261,15 @@ public sealed partial class MainWindow : Window
                     UnitName(kind),
                     FactorToBase: 1m,
                     IsSellable: true,
-                    Price: Money.Somoni(sale))
+                    Price: Money.Somoni(price))
             ];
-            var p = new Product(productId, settings.StoreId, sku, name, bc, kind, Money.Somoni(sale), brand, options, material, units)
+            var product = new Product(productId, settings.StoreId, sku, name, barcode, kind, Money.Somoni(price), brand, size, material, units)
             {
                 Rating = rating,
-                Category = cat,
+                Category = category,
             };
 
-            store.UpsertProduct(p);
+            store.UpsertProduct(product);
             // Lot cost is 60% of the sale price (15 somoni per meter costs 9), received 12 days
             // ago. A batch number is set only on lots that expire.
             var lot = new InventoryLot(
@@ -278,11 +277,11 @@ public sealed partial class MainWindow : Window
                 settings.StoreId,
                 productId,
                 stock,
-                Money.Somoni(sale * 0.6m),
+                Money.Somoni(price * 0.6m),
                 nowUtc.AddDays(-12))
             {
-                ExpirationDate = exp,
-                BatchNumber = exp is null ? null : "B-2406",
+                ExpirationDate = expiry,
+                BatchNumber = expiry is null ? null : "B-2406",
             };
             store.AddLot(lot, new InventoryMovement(
                 Guid.NewGuid(),
@@ -308,8 +307,8 @@ public sealed partial class MainWindow : Window
         void RecordDemoSale(string sku, decimal qty, DateTimeOffset at)
         {
             // Throws if the SKU is not in the catalog above.
-            var p = products.First(x => x.Sku == sku);
-            var line = sales.CreateLine(p, p.BaseUnit, qty, SaleLineKind.Sale);
+            var product = products.First(x => x.Sku == sku);
+            var line = sales.CreateLine(product, product.BaseUnit, qty, SaleLineKind.Sale);
             // Paid in full, exactly the line total, with no discount.
             var tx = sales.Checkout(
                 settings.StoreId,
@@ -319,11 +318,11 @@ public sealed partial class MainWindow : Window
                 discount: null,
                 paid: Money.Somoni(line.LineTotal.Amount),
                 nowUtc: at);
-            var lots = store.ListLots(p.Id);
+            var lots = store.ListLots(product.Id);
             // Stock covers every demo sale: PPR-20 gives up 176 m over the 35 days plus 6 m today,
             // 182 of its 240 m; KR-12 17 plus 2 of 48; GERM-S 5 of 24; UG-20 20 of 350.
-            var movements = inventory.DeductFifo(
-                p, lots, p.BaseUnit, qty, InventoryMovementReason.Sale, tx.Id, admin.Id, at, true);
+            var deduction = inventory.DeductFifo(
+                product, lots, product.BaseUnit, qty, InventoryMovementReason.Sale, tx.Id, admin.Id, at, true);
             // Each audit event chains to the hash read just before it, so demo sales must be
             // recorded one at a time and in this order.
             var audit = AuditEvent.Create(
@@ -336,7 +335,7 @@ public sealed partial class MainWindow : Window
                 Guid.NewGuid(), settings.StoreId, demoSession.Id, SyncEventType.SaleCompleted,
                 "Sale", tx.Id, "{\"demo\":true}", $"demo-{tx.Id}",
                 SyncEventStatus.Pending, at, null, null);
-            store.RecordSale(tx, movements, audit, [outbox]);
+            store.RecordSale(tx, deduction, audit, [outbox]);
             // Marked synced at once, so demo sales never stay pending in the outbox.
             store.MarkOutboxSynced([outbox.Id], nowUtc);
         }

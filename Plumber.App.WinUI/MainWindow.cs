@@ -139,7 +139,7 @@ public sealed partial class MainWindow : Window
         // instead of through AddItem.
         if (currentUser is not null && RolePolicy.Can(currentUser.Role, Permission.ManageUsers))
         {
-            updatesNavItem = new Microsoft.UI.Xaml.Controls.NavigationViewItem { Content = "Обновления", Tag = "updates", Icon = new FontIcon { Glyph = "\uE777" } };
+            updatesNavItem = new NavigationViewItem { Content = "Обновления", Tag = "updates", Icon = new FontIcon { Glyph = "\uE777" } };
             shell.MenuItems.Add(updatesNavItem);
         }
         var heading = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10, Margin = new Thickness(14, 14, 12, 4) };
@@ -170,13 +170,13 @@ public sealed partial class MainWindow : Window
         shell.SelectionChanged += (_, e) => { if (e.SelectedItem is NavigationViewItem item) { Navigate((string)item.Tag); } };
 
         // Ctrl+L starts a sync. Handled is set before the await so the key press is not passed on.
-        var clearAccel = new KeyboardAccelerator { Key = VirtualKey.L, Modifiers = VirtualKeyModifiers.Control };
-        clearAccel.Invoked += async (_, e) =>
+        var syncAccelerator = new KeyboardAccelerator { Key = VirtualKey.L, Modifiers = VirtualKeyModifiers.Control };
+        syncAccelerator.Invoked += async (_, e) =>
         {
             e.Handled = true;
             await SyncNowAsync();
         };
-        shell.KeyboardAccelerators.Add(clearAccel);
+        shell.KeyboardAccelerators.Add(syncAccelerator);
         Root.Children.Add(shell);
         // Selecting the first item raises SelectionChanged, which opens the first permitted page.
         // A role with no permitted pages gets an empty content area.
@@ -192,7 +192,7 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            shell.MenuItems.Add(new Microsoft.UI.Xaml.Controls.NavigationViewItem { Content = title, Tag = tag, Icon = new FontIcon { Glyph = glyph } });
+            shell.MenuItems.Add(new NavigationViewItem { Content = title, Tag = tag, Icon = new FontIcon { Glyph = glyph } });
         }
     }
 
