@@ -36,9 +36,9 @@ public sealed partial class MainWindow : Window
         var demo = new[] { ("PPR-20", 4m), ("UG-20", 6m), ("KR-12", 1m) };
         foreach (var (sku, qty) in demo)
         {
-            var p = products.FirstOrDefault(x => x.Sku == sku);
-            if (p != null)
-                cart.Add(sales.CreateLine(p, p.BaseUnit, qty, SaleLineKind.Sale));
+            var product = products.FirstOrDefault(x => x.Sku == sku);
+            if (product != null)
+                cart.Add(sales.CreateLine(product, product.BaseUnit, qty, SaleLineKind.Sale));
         }
     }
 
@@ -191,12 +191,12 @@ public sealed partial class MainWindow : Window
     private async Task<bool> PushCatalogSnapshotAsync()
     {
         if (apiToken is null) return false;
-        var items = store.ListProducts().Select(p => new Plumber.Application.Sync.CatalogItemDto(
+        var items = store.ListProducts().Select(p => new CatalogItemDto(
             p.Id, p.Sku, p.NameRu, p.Barcode, p.BaseUnit.ToString(),
             p.BasePrice.Amount, p.BasePrice.Currency,
             p.Manufacturer, p.Size, p.Material.ToString(), p.Rating, p.Category,
             store.GetStockBase(p.Id))).ToList();
-        var request = new Plumber.Application.Sync.CatalogPushRequest(settings.StoreId, items);
+        var request = new CatalogPushRequest(settings.StoreId, items);
         return await api.PushCatalogAsync(apiToken, request);
     }
 
@@ -214,17 +214,17 @@ public sealed partial class MainWindow : Window
         var newest = after;
         // Processed oldest first so the watermark and FIFO deductions follow the order the server
         // received the sales.
-        foreach (var m in sales.OrderBy(m => m.ReceivedAtUtc))
+        foreach (var mobileSale in sales.OrderBy(s => s.ReceivedAtUtc))
         {
             // Sales already stored are skipped, so a repeated or overlapping pull does not record
             // a sale twice.
-            if (!store.HasSale(m.SaleId))
+            if (!store.HasSale(mobileSale.SaleId))
             {
-                try { ApplyMobileSale(m, true); applied++; }
-                catch (PlumberDomainException) { ApplyMobileSale(m, false); applied++; }
+                try { ApplyMobileSale(mobileSale, true); applied++; }
+                catch (PlumberDomainException) { ApplyMobileSale(mobileSale, false); applied++; }
             }
             // The watermark also moves past skipped sales.
-            if (m.ReceivedAtUtc > newest) newest = m.ReceivedAtUtc;
+            if (mobileSale.ReceivedAtUtc > newest) newest = mobileSale.ReceivedAtUtc;
         }
         // Saved only after the whole batch. If an import throws, the old watermark is kept and the
         // batch is fetched again, with HasSale filtering what was already stored.
@@ -233,39 +233,39 @@ public sealed partial class MainWindow : Window
         return applied;
     }
 
-    private void ApplyMobileSale(Plumber.Application.Sync.MobileSaleRecord mobileSale, bool deduct = true)
+    private void ApplyMobileSale(MobileSaleRecord mobileSale, bool deduct = true)
     {
         var saleLines = new List<SaleLine>();
         var updatedLots = new List<InventoryLot>();
         var movements = new List<InventoryMovement>();
         var lots = store.ListLots().ToList();
-        foreach (var ln in mobileSale.Lines)
+        foreach (var line in mobileSale.Lines)
         {
-            var product = store.GetProduct(ln.ProductId);
+            var product = store.GetProduct(line.ProductId);
             // A product missing locally still gets a sale line, using Piece as its unit, but no
             // stock is deducted for it.
             var unit = product?.BaseUnit ?? UnitKind.Piece;
-            saleLines.Add(new SaleLine(Guid.NewGuid(), ln.ProductId, ln.NameRu, unit, ln.Quantity, ln.Quantity,
-                new Money(ln.UnitPrice, mobileSale.Currency), SaleLineKind.Sale));
+            saleLines.Add(new SaleLine(Guid.NewGuid(), line.ProductId, line.NameRu, unit, line.Quantity, line.Quantity,
+                new Money(line.UnitPrice, mobileSale.Currency), SaleLineKind.Sale));
 
             if (!deduct || product is null) continue;
-            var d = inventory.DeductFifo(product, lots, unit, ln.Quantity, InventoryMovementReason.Sale,
+            var deduction = inventory.DeductFifo(product, lots, unit, line.Quantity, InventoryMovementReason.Sale,
                 mobileSale.SaleId, mobileSale.CashierUserId, mobileSale.CompletedAtUtc, blockExpiredLots: false);
             // Replaces deducted lots in the working list, so later lines for the same product
             // deduct from the reduced quantities rather than the originals.
-            lots = lots.Where(l => d.UpdatedLots.All(u => u.Id != l.Id)).Concat(d.UpdatedLots).ToList();
+            lots = lots.Where(l => deduction.UpdatedLots.All(u => u.Id != l.Id)).Concat(deduction.UpdatedLots).ToList();
             // Keeps only the latest state of each lot, so a lot hit by several lines is saved once
             // with its final quantity.
-            foreach (var lot in d.UpdatedLots) { updatedLots.RemoveAll(l => l.Id == lot.Id); updatedLots.Add(lot); }
-            movements.AddRange(d.Movements);
+            foreach (var lot in deduction.UpdatedLots) { updatedLots.RemoveAll(l => l.Id == lot.Id); updatedLots.Add(lot); }
+            movements.AddRange(deduction.Movements);
         }
 
         // The caller checks that a session exists, so the session must not be null here.
-        var tx = new SaleTransaction(mobileSale.SaleId, settings.StoreId, mobileSale.CashierUserId, session!.Id, mobileSale.CompletedAtUtc,
+        var sale = new SaleTransaction(mobileSale.SaleId, settings.StoreId, mobileSale.CashierUserId, session!.Id, mobileSale.CompletedAtUtc,
             saleLines, null, new Money(mobileSale.Paid, mobileSale.Currency));
         var audit = AuditEvent.Create(settings.StoreId, mobileSale.CashierUserId, session.Id, AuditAction.SaleCompleted, "MobileSale",
             mobileSale.SaleId, mobileSale.CompletedAtUtc, new { source = "mobile", deduct }, store.GetLastAuditHash());
-        store.RecordSale(tx,
+        store.RecordSale(sale,
             new InventoryDeduction(updatedLots, movements),
             audit, Array.Empty<SyncOutboxEvent>());
     }
@@ -307,9 +307,9 @@ public sealed partial class MainWindow : Window
         }
         // Expiry is checked against today's UTC date.
         var today = DateOnly.FromDateTime(DateTime.UtcNow);
-        foreach (var p in products)
+        foreach (var product in products)
         {
-            var lots = store.ListLots(p.Id);
+            var lots = store.ListLots(product.Id);
             var total = lots.Sum(l => l.QuantityBase);
             // Expired quantity is part of the total, not subtracted from it.
             var expired = lots.Where(l => l.IsExpired(today)).Sum(l => l.QuantityBase);
@@ -319,7 +319,7 @@ public sealed partial class MainWindow : Window
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
             var left = new StackPanel();
-            left.Children.Add(Ui.Body(p.NameRu, bold: true));
+            left.Children.Add(Ui.Body(product.NameRu, bold: true));
             var lotText = expired > 0 ? $" · просрочено: {expired:0.##}" : string.Empty;
             left.Children.Add(Ui.Muted($"Партий: {lots.Count}{lotText}", 12));
             Grid.SetColumn(left, 0);
@@ -327,7 +327,7 @@ public sealed partial class MainWindow : Window
 
             var right = new TextBlock
             {
-                Text = $"{total:0.##} {UnitName(p.BaseUnit)}",
+                Text = $"{total:0.##} {UnitName(product.BaseUnit)}",
                 FontSize = 18,
                 FontWeight = Microsoft.UI.Text.FontWeights.Bold,
                 Foreground = Ui.Brush(total > 0 ? Ui.TextPrimary : Ui.Danger),
