@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
         Navigate("sales");
     }
 
-    private async Task PromptIssueLotAsync()
+    private async Task PromptReceiveLotAsync()
     {
         var products = store.ListProducts();
         // With an empty catalog the combo would have no item to select, so the dialog is not shown

@@ -283,7 +283,7 @@ public sealed partial class MainWindow : Window
         header.Children.Add(title);
         if (currentUser is not null && RolePolicy.Can(currentUser.Role, Permission.ManageInventory))
         {
-            var receiveButton = Ui.PrimaryButton("Приход товара", async (_, _) => await PromptIssueLotAsync());
+            var receiveButton = Ui.PrimaryButton("Приход товара", async (_, _) => await PromptReceiveLotAsync());
             Grid.SetColumn(receiveButton, 1);
             header.Children.Add(receiveButton);
         }

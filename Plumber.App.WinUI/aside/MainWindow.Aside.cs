@@ -1,5 +1,5 @@
 // Kept out of the build (see the README): these older variants of the stock receipt, the till's
-// "+" and the discount button are replaced by PromptIssueLotAsync, AddLineAsync and
+// "+" and the discount button are replaced by PromptReceiveLotAsync, AddLineAsync and
 // EditDiscountAsync, and need classes that no other part has (Procurement, SessionGuard,
 // DecimalParser, DiscountType, Ui.InputDouble).
 using Plumber.Domain;
