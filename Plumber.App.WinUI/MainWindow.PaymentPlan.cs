@@ -17,7 +17,7 @@ public sealed partial class MainWindow
     /// </summary>
     private async Task<SalePaymentPlan?> ShowPaymentPlanDialogAsync(decimal totalDue)
     {
-        var vals = await Ui.InputMultiAsync(this,
+        var values = await Ui.InputMultiAsync(this,
             "Расчет и Долг",
             new List<(string, string?, bool)>
             {
@@ -31,24 +31,24 @@ public sealed partial class MainWindow
             "Рассчитать и Продать",
             "Отмена");
 
-        if (vals is null)
+        if (values is null)
         {
             return null;
         }
 
         try
         {
-            string nalText = Ui.GetInput(vals, "Нал");
-            string cardText = Ui.GetInput(vals, "Карта");
-            string name = Ui.GetInput(vals, "ИМЯ");
-            string phone = Ui.GetInput(vals, "ТЕЛЕФОН");
+            string cashText = Ui.GetInput(values, "Нал");
+            string cardText = Ui.GetInput(values, "Карта");
+            string name = Ui.GetInput(values, "ИМЯ");
+            string phone = Ui.GetInput(values, "ТЕЛЕФОН");
 
             // Empty or unparseable amounts count as 0, parsed with the current culture. For
             // example, total 500, cash 200 and card empty give 200 paid and 300 of debt.
-            decimal nal = decimal.TryParse(nalText, out var n) ? n : 0m;
+            decimal cash = decimal.TryParse(cashText, out var n) ? n : 0m;
             decimal card = decimal.TryParse(cardText, out var c) ? c : 0m;
 
-            decimal paidNow = nal + card;
+            decimal paidNow = cash + card;
             // Calculate remaining as total - paid (don't use form field)
             decimal remaining = totalDue - paidNow;
 
@@ -85,7 +85,7 @@ public sealed partial class MainWindow
     /// </summary>
     private async Task<SalePaymentPlan?> ShowSimplePaymentDialogAsync(decimal totalDue)
     {
-        var vals = await Ui.InputMultiAsync(this,
+        var values = await Ui.InputMultiAsync(this,
             "Оплата",
             new List<(string, string?, bool)>
             {
@@ -96,28 +96,27 @@ public sealed partial class MainWindow
             "Оплачено",
             "Отмена");
 
-        if (vals is null)
+        if (values is null)
         {
             return null;
         }
 
         try
         {
-            string nalText = Ui.GetInput(vals, "Нал");
-            string cardText = Ui.GetInput(vals, "Карта");
+            string cashText = Ui.GetInput(values, "Нал");
+            string cardText = Ui.GetInput(values, "Карта");
 
-            decimal nal = decimal.TryParse(nalText, out var n) ? n : 0m;
+            decimal cash = decimal.TryParse(cashText, out var n) ? n : 0m;
             decimal card = decimal.TryParse(cardText, out var c) ? c : 0m;
 
-            decimal paidNow = nal + card;
+            decimal paidNow = cash + card;
 
             // Validate sum
-            decimal sum = paidNow + 0m;
             // Allows a difference of up to 0.01. For a total of 100.00, 99.99 passes and 99.98 is
             // rejected.
-            if (Math.Abs(sum - totalDue) > 0.01m)
+            if (Math.Abs(paidNow - totalDue) > 0.01m)
             {
-                ShowInfo($"Ошибка: Сумма платежей ({sum:0.00}) должна быть равна итоговой сумме ({totalDue:0.00})", true);
+                ShowInfo($"Ошибка: Сумма платежей ({paidNow:0.00}) должна быть равна итоговой сумме ({totalDue:0.00})", true);
                 return null;
             }
 

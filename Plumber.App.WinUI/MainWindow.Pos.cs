@@ -233,12 +233,11 @@ public sealed partial class MainWindow
             SaleTransaction sale = sales.Checkout(settings.StoreId, currentUser.Id, session.Id, cart.ToList(), cartDiscount, plan.PaidNow, DateTimeOffset.UtcNow, allowUnderpayment: plan.RemainingDebt.Amount > 0);
 
             // Deduct stock FIFO per product line.
-            IReadOnlyList<InventoryLot> allLots = store.ListLots();
             List<InventoryLot> updatedLots = new();
             List<InventoryMovement> movements = new();
             // Each line deducts from the lots as already reduced by earlier lines, so two lines of
             // the same product can't both take the same stock.
-            List<InventoryLot> workingLots = allLots.ToList();
+            List<InventoryLot> workingLots = store.ListLots().ToList();
             // Only product lines move stock.
             foreach (SaleLine saleLine in cart.Where(l => l.Kind == SaleLineKind.Sale))
             {

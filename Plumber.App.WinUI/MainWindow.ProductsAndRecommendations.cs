@@ -158,7 +158,7 @@ public sealed partial class MainWindow : Window
             IReadOnlyList<Supplier> suppliers = Array.Empty<Supplier>();
             IReadOnlyList<SupplierCatalogItem> catalog = Array.Empty<SupplierCatalogItem>();
             var lots = store.ListLots();
-            var recentSales = store.ListSales(nowUtc.AddDays(-90), nowUtc);
+            var recentSales = store.ListSales(nowUtc.AddDays(-RecoReorderWindowDays), nowUtc);
             // Null when the 90-day window has no sales; the collection policy then decides from
             // that null whether to keep waiting.
             DateTimeOffset? earliestSale = recentSales.Count > 0
@@ -195,9 +195,9 @@ public sealed partial class MainWindow : Window
                 .ToList();
             // Insights get the last 30 days as a separate list next to the full 90-day history, so
             // the two windows stay distinct.
-            var recentSalesForInsights = recentSales.Where(s => s.CompletedAtUtc >= nowUtc.AddDays(-30)).ToList();
-            var insights = BusinessInsights.Generate(BuildInsightsInputs(asOf, nowUtc, products, lots, recentSales, recentSalesForInsights), 60, RecoInsightsWindowDays);
-            var summary = RecommendationSummary.Build(suggestions, insights, "TJS");
+            var recentSalesForInsights = recentSales.Where(s => s.CompletedAtUtc >= nowUtc.AddDays(-RecoInsightsWindowDays)).ToList();
+            var insights = BusinessInsights.Generate(BuildInsightsInputs(asOf, nowUtc, products, lots, recentSales, recentSalesForInsights), ReorderPolicy.Default.DeadStockDays, RecoInsightsWindowDays);
+            var summary = RecommendationSummary.Build(suggestions, insights, Money.DefaultCurrency);
 
             // Plain-language summary sentence (always shown).
             stack.Children.Add(BuildRecoSummaryCard(summary));

@@ -53,8 +53,8 @@ public sealed partial class MainWindow : Window
             aggregates.Add(new ProductAggregate(product.Id, product.NameRu, revenue, unitsSold * unitCost,
                 unitsSold, onHand, onHand * unitCost, daysSince == int.MaxValue ? 9999 : daysSince,
                 product.Category, MaterialName(product.Material)));
-            // Dead stock means units still on hand and no stock sale for 60 or more days.
-            if (onHand > 0 && daysSince != int.MaxValue && daysSince >= 60)
+            // Dead stock means units still on hand and no stock sale for the policy's dead-stock days or more.
+            if (onHand > 0 && daysSince != int.MaxValue && daysSince >= ReorderPolicy.Default.DeadStockDays)
                 dead.Add(new DeadStockItem(product.Id, product.NameRu, onHand, onHand * unitCost, daysSince));
             // A stockout needs no stock left and at least one stock sale inside the window.
             if (onHand <= 0 && unitsSold > 0 && daysSince != int.MaxValue)
@@ -83,7 +83,7 @@ public sealed partial class MainWindow : Window
             .ToList();
 
         // The key is the local-time DayOfWeek as an int, with Sunday as 0.
-        var rainy = window.GroupBy(s => (int)s.CompletedAtUtc.ToLocalTime().DayOfWeek)
+        var weekdayRevenue = window.GroupBy(s => (int)s.CompletedAtUtc.ToLocalTime().DayOfWeek)
             .Select(g => new WeekdayRevenue(g.Key, g.Sum(s => (double)s.Total.Amount), g.Count()))
             .ToList();
 
@@ -122,10 +122,10 @@ public sealed partial class MainWindow : Window
             dead,
             cashierBaskets,
             Array.Empty<SupplierPriceDelta>(),
-            rainy,
+            weekdayRevenue,
             debts.Sum(d => (double)d.RemainingAmount.Amount),
             overdue,
-            "TJS",
+            Money.DefaultCurrency,
             stockouts,
             categoryRevenue,
             receiptCategories);
@@ -162,7 +162,7 @@ public sealed partial class MainWindow : Window
 
     private static Border BuildReorderRow(ReorderSuggestion s)
     {
-        var row = new Microsoft.UI.Xaml.Controls.Grid { ColumnSpacing = 10 };
+        var row = new Grid { ColumnSpacing = 10 };
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
@@ -171,14 +171,14 @@ public sealed partial class MainWindow : Window
         if (s.Priority == ReorderPriority.Critical) name.Foreground = Ui.Brush(Ui.Danger);
         left.Children.Add(name);
         left.Children.Add(Ui.Muted(string.Join(" · ", s.ReasonText), 12));
-        Microsoft.UI.Xaml.Controls.Grid.SetColumn(left, 0);
+        Grid.SetColumn(left, 0);
         row.Children.Add(left);
 
         var right = new StackPanel { HorizontalAlignment = HorizontalAlignment.Right };
         // A dash replaces a zero suggested quantity, and the cost is left blank when it is zero.
         right.Children.Add(Ui.Body(s.SuggestedQtyBase > 0 ? $"+{s.SuggestedQtyBase:0.#}" : "—", true));
         right.Children.Add(Ui.Muted(s.EstimatedCost > 0 ? $"{s.EstimatedCost:0} TJS" : string.Empty, 11));
-        Microsoft.UI.Xaml.Controls.Grid.SetColumn(right, 1);
+        Grid.SetColumn(right, 1);
         row.Children.Add(right);
 
         return Ui.Card(row, 14);
